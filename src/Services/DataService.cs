@@ -357,7 +357,7 @@ namespace Copyra.Services
                 return;
 
             // 先取消所有活动状态
-            var allFolders = _clipFolders.FindAll();
+            var allFolders = _clipFolders.FindAll().ToList();
             foreach (var folder in allFolders)
             {
                 if (folder.IsActive)

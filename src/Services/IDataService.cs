@@ -241,7 +241,7 @@ public interface IDataService : IDisposable
     /// <summary>
     /// 加载图片（支持相对路径自动拼接）
     /// </summary>
-    byte[] LoadImage(string path);
+    byte[]? LoadImage(string path);
 
     /// <summary>
     /// 删除图片

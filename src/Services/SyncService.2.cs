@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using Copyra.Models;
 using LiteDB;
 using Microsoft.UI.Dispatching;
+using JsonSerializer = System.Text.Json.JsonSerializer;
 
 namespace Copyra.Services;
 
@@ -112,7 +113,7 @@ public class SyncService : ISyncService, IDisposable
             if (forceImport && syncSettings.SkipRemoteImport)
             {
                 syncSettings.SkipRemoteImport = false;
-                _settingsService.Save(immediate: false);
+                _settingsService.Save(notify: false);
             }
 
             var skipImport = syncSettings.SkipRemoteImport;
@@ -1050,7 +1051,7 @@ public class SyncService : ISyncService, IDisposable
             // The id is the machine name plus a random GUID, cut to 32 characters; with a long
             // machine name the random part can be shortened or dropped entirely.
             sync.MachineId = $"{Environment.MachineName}_{Guid.NewGuid():N}".Substring(0, 32);
-            _settingsService.Save(immediate: false);
+            _settingsService.Save(notify: false);
         }
     }
 

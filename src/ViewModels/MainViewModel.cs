@@ -575,7 +575,7 @@ public partial class MainViewModel : ViewModelBase
         if (item.IsLoadingThumbnail) return;
 
         // 当目标为文本应用 且 条目可转为文本时, 始终纯文本粘贴
-        if (IsTargetTextOnly && item.PrimaryType is ClipDataType.Text or ClipDataType.Url or ClipDataType.FilePath)
+        if (IsTargetTextOnly && item.PrimaryType is ClipDataType.Text or ClipDataType.Url or ClipDataType.Files)
         {
             if (!string.IsNullOrEmpty(item.TextContent))
             {
@@ -733,11 +733,11 @@ public partial class MainViewModel : ViewModelBase
         // switched off and saved immediately, so that clips from other devices do not flow
         // straight back into the history that was just emptied.
         if (syncClear)
-            _syncService.ClearSyncData(isFullClear: true);
+            _syncService.ClearSyncData(clearAllMachinesClips: true);
         else
         {
             _settingsService.Settings.Sync.SkipRemoteImport = true;
-            _settingsService.Save(immediate: true);
+            _settingsService.Save(notify: true);
         }
         await LoadFoldersAsync();
     }

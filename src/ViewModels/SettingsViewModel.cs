@@ -295,7 +295,7 @@ public partial class SettingsViewModel : ViewModelBase
         settings.Sync.SyncImages = SyncImages;
         settings.Sync.SyncIntervalSeconds = SyncIntervalSeconds;
 
-        _settingsService.Save(triggerReload: true);
+        _settingsService.Save(notify: true);
     }
 
     private void UpdateDatabaseSize()
@@ -714,7 +714,7 @@ public partial class SettingsViewModel : ViewModelBase
                 // When only this device is cleared, remote import is skipped so the cleared
                 // history is not pulled back from the sync folder.
                 _settingsService.Settings.Sync.SkipRemoteImport = true;
-                _settingsService.Save(triggerReload: true);
+                _settingsService.Save(notify: true);
             }
             HistoryCount = _dataService.GetClipCount();
             UpdateDatabaseSize();
@@ -779,7 +779,7 @@ public partial class SettingsViewModel : ViewModelBase
             // is saved in the same way.
             _settingsService.Settings.HotKeys.HistoryMenu = result;
             HistoryMenuHotKey = result.ToString();
-            _settingsService.Save(triggerReload: true);
+            _settingsService.Save(notify: true);
             _hotKeyService.UpdateHotKey(HotKeyType.HistoryMenu, result);
         }
     }
@@ -792,7 +792,7 @@ public partial class SettingsViewModel : ViewModelBase
         {
             _settingsService.Settings.HotKeys.SnippetMenu = result;
             SnippetMenuHotKey = result.ToString();
-            _settingsService.Save(triggerReload: true);
+            _settingsService.Save(notify: true);
             _hotKeyService.UpdateHotKey(HotKeyType.SnippetMenu, result);
         }
     }

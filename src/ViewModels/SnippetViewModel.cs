@@ -321,8 +321,8 @@ public partial class SnippetViewModel : ViewModelBase
         if (item == null)
             return;
 
-        // When the paste target only takes text, image, video and file snippets are ignored.
-        if (IsTargetTextOnly && item.SnippetType is SnippetType.Image or SnippetType.Video or SnippetType.File)
+        // When the paste target only takes text, image, folder and file snippets are ignored.
+        if (IsTargetTextOnly && item.SnippetType is SnippetType.Image or SnippetType.Folder or SnippetType.File)
             return;
 
         _pasteService.CopyAndPaste(item);

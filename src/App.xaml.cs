@@ -1,0 +1,82 @@
+using Copyra.Models;
+using Copyra.Services;
+using Copyra.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.UI.Xaml;
+
+namespace Copyra;
+
+/// <summary>
+/// 应用入口：持有服务容器，启动时应用语言、主题和同步，然后显示主窗口
+/// </summary>
+public partial class App : Application
+{
+    private static IServiceProvider? _services;
+
+    /// <summary>
+    /// The one service provider of the program. It is built on first use, so it also works before
+    /// the WinUI Application exists (tests resolve classes through it).
+    /// </summary>
+    public static IServiceProvider Services => _services ??= ConfigureServices();
+
+    public static MainWindow? MainWindow { get; private set; }
+
+    public App()
+    {
+        InitializeComponent();
+    }
+
+    public static T GetService<T>() where T : class => Services.GetRequiredService<T>();
+
+    private static IServiceProvider ConfigureServices()
+    {
+        var services = new ServiceCollection();
+        services.AddSingleton<ISettingsService, SettingsService>();
+        services.AddSingleton<IDataService>(_ => new DataService(SettingsService.ResolveDataDirectory()));
+        services.AddSingleton<ISyncService, SyncService>();
+        services.AddSingleton<ILicenseService, LicenseService>();
+        services.AddSingleton<MainViewModel>();
+        services.AddSingleton<SnippetViewModel>();
+        services.AddSingleton<SettingsViewModel>();
+        return services.BuildServiceProvider();
+    }
+
+    protected override void OnLaunched(LaunchActivatedEventArgs args)
+    {
+        var settings = GetService<ISettingsService>().Settings;
+        Lang.Current.CurrentLanguage = settings.Language;
+        if (settings.Sync.Enabled)
+        {
+            GetService<ISyncService>().Start();
+        }
+
+        MainWindow = new MainWindow();
+        UpdateTheme(settings.Theme);
+        MainWindow.Activate();
+    }
+
+    /// <summary>
+    /// "light" / "dark" set the theme of the window content; anything else follows the system.
+    /// </summary>
+    public static void UpdateTheme(string theme)
+    {
+        if (MainWindow?.Content is FrameworkElement root)
+        {
+            root.RequestedTheme = theme switch
+            {
+                "light" => ElementTheme.Light,
+                "dark" => ElementTheme.Dark,
+                _ => ElementTheme.Default
+            };
+        }
+    }
+
+    /// <summary>
+    /// Disposes the services and ends the program.
+    /// </summary>
+    public static void ExitApplication()
+    {
+        (Services as IDisposable)?.Dispose();
+        Current.Exit();
+    }
+}
