@@ -1,0 +1,80 @@
+using Copyra.Models;
+using Copyra.Services;
+using Xunit;
+
+namespace Copyra.Tests;
+
+/// <summary>
+/// Two machines sharing one sync folder: this one is the program's own services, the other a
+/// DataService on its own folder with its own settings (another machine id).
+/// </summary>
+public class SyncServiceTests : IDisposable
+{
+    private readonly string _shared = TempDir();
+    private readonly AppSettings _mine = App.GetService<ISettingsService>().Settings;
+
+    public SyncServiceTests()
+    {
+        _mine.Sync.Enabled = true;
+        _mine.Sync.SyncFolderPath = _shared;
+    }
+
+    public void Dispose()
+    {
+        _mine.Sync.Enabled = false;
+        _mine.Sync.SyncFolderPath = string.Empty;
+    }
+
+    [Fact]
+    public async Task ClipsAndSnippetsReachTheOtherMachineAndDeletionsComeBack()
+    {
+        var data = App.GetService<IDataService>();
+        var sync = App.GetService<ISyncService>();
+        var clip = new ClipItem { DataHash = Guid.NewGuid().ToString("N"), TextContent = "shared text" };
+        data.SaveClip(clip);
+        var folder = new SnippetFolder { Title = "Shared folder" };
+        data.CreateFolder(folder);
+        var snippet = new SnippetItem { FolderId = folder.Id, Title = "shared snippet", Content = "body" };
+        data.CreateSnippet(snippet);
+
+        using var otherData = new DataService(TempDir());
+        using var other = new SyncService(new OtherMachineSettings(_shared), otherData);
+
+        await sync.SyncNowAsync();
+        await other.SyncNowAsync();
+
+        Assert.Equal("shared text", otherData.GetClipByHash(clip.DataHash)!.TextContent);
+        Assert.Equal("body", otherData.GetSnippet(snippet.Id.ToString())!.Content);
+
+        otherData.DeleteClip(clip.Id.ToString());
+        other.NotifyClipDeleted(clip.Id.ToString());
+        await sync.SyncNowAsync();
+
+        Assert.Null(data.GetClipById(clip.Id.ToString()));
+    }
+
+    private static string TempDir()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "copyra-sync-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    private sealed class OtherMachineSettings(string sharedFolder) : ISettingsService
+    {
+        public AppSettings Settings { get; } = new() { Sync = { Enabled = true, SyncFolderPath = sharedFolder, MachineId = "other-machine" } };
+        public event EventHandler<string>? SettingsChanged { add { } remove { } }
+        public void Save(bool notify = true) { }
+        public void Load() => throw new NotSupportedException();
+        public void ResetToDefaults() => throw new NotSupportedException();
+        public void SetLaunchAtStartup(bool enabled) => throw new NotSupportedException();
+        public bool GetLaunchAtStartup() => false;
+        public void AddExcludedApp(ExcludedApp app) => throw new NotSupportedException();
+        public void RemoveExcludedApp(string processName) => throw new NotSupportedException();
+        public bool IsAppExcluded(string processName) => false;
+        public string GetDataDirectory() => throw new NotSupportedException();
+        public string GetImagesDirectory() => throw new NotSupportedException();
+        public void ExportConfig(string filePath, List<SnippetFolder> snippetFolders) => throw new NotSupportedException();
+        public ExportConfig? ImportConfig(string filePath) => throw new NotSupportedException();
+    }
+}
