@@ -90,7 +90,7 @@ public sealed partial class MainWindow : Window
             var item = NavView.MenuItems.Concat(NavView.FooterMenuItems)
                 .OfType<NavigationViewItem>()
                 .FirstOrDefault(i => (string)i.Tag == tag);
-            if (item != null && NavView.SelectedItem != item)
+            if (item != null && !ReferenceEquals(NavView.SelectedItem, item))
             {
                 NavView.SelectedItem = item;
             }

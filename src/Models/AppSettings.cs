@@ -90,7 +90,7 @@ public class HotKeyCombination
         if (Modifiers.HasFlag(ModifierKeys.Shift)) parts.Add("Shift");
         if (Modifiers.HasFlag(ModifierKeys.Alt)) parts.Add("Alt");
         if (Modifiers.HasFlag(ModifierKeys.Win)) parts.Add("Win");
-        parts.Add(Key.ToString().TrimStart('D') is { Length: 1 } digit && Key >= VirtualKey.D0 && Key <= VirtualKey.D9 ? digit : Key.ToString());
+        parts.Add(Key is >= VirtualKey.D0 and <= VirtualKey.D9 ? ((int)Key - (int)VirtualKey.D0).ToString() : Key.ToString());
         return string.Join("+", parts);
     }
 }
