@@ -35,6 +35,7 @@ public partial class App : Application
         services.AddSingleton<IDataService>(_ => new DataService(SettingsService.ResolveDataDirectory()));
         services.AddSingleton<ISyncService, SyncService>();
         services.AddSingleton<ILicenseService, LicenseService>();
+        services.AddSingleton<IUpdateService, UpdateService>();
         services.AddSingleton<MainViewModel>();
         services.AddSingleton<SnippetViewModel>();
         services.AddSingleton<SettingsViewModel>();
