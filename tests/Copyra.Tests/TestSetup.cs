@@ -7,6 +7,8 @@ namespace Copyra.Tests;
 /// <summary>
 /// Points LocalApplicationData (XDG_DATA_HOME on Linux) at a fresh folder before any service is
 /// resolved, so the tests never touch a real profile; the services are the program's singletons.
+/// The licence and update URLs point at a closed loopback port, so no test reaches the real hosts;
+/// a test that needs a server starts a stand-in from stubs/ and points the URL at it.
 /// </summary>
 internal static class TestSetup
 {
@@ -16,5 +18,19 @@ internal static class TestSetup
         var dir = Path.Combine(Path.GetTempPath(), "copyra-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
+        Environment.SetEnvironmentVariable("COPYRA_LICENSE_URL", ClosedUrl);
+        Environment.SetEnvironmentVariable("COPYRA_VERSION_URL", ClosedUrl + "version.json");
+    }
+
+    /// <summary>A loopback address nothing listens on.</summary>
+    internal static readonly string ClosedUrl = GetClosedUrl();
+
+    private static string GetClosedUrl()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return $"http://127.0.0.1:{port}/";
     }
 }
