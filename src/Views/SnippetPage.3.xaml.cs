@@ -117,7 +117,7 @@ public sealed partial class SnippetPage : Page
         FolderListView.ContainerContentChanging += OnFolderItemContainerContentChanging;
 
         NewFolderButton.Content = NewFolderButtonText;
-        NewFolderButton.Click += NewFolder_Click;
+        NewFolderButton.Click += CreateFolder_Click;
 
         var noFoldersPanel = new StackPanel
         {
@@ -194,7 +194,7 @@ public sealed partial class SnippetPage : Page
         contextMenu.Items.Add(CreateMenuItem(UseSnippet_Click));
         contextMenu.Items.Add(CreateMenuItem(CopySnippet_Click));
         contextMenu.Items.Add(CreateMenuItem(EditSnippet_Click));
-        contextMenu.Items.Add(CreateMenuItem(DeleteSnippet_Click));
+        contextMenu.Items.Add(CreateMenuItem(SnippetDeleteSnippet_Click));
         root.ContextFlyout = contextMenu;
 
         var view = new SnippetItemView();
@@ -275,15 +275,15 @@ public sealed partial class SnippetPage : Page
         root.PointerEntered += FolderListItem_PointerEntered;
         root.DragOver += FolderListItem_DragOver;
         root.DragLeave += FolderListItem_DragLeave;
-        root.Drop += FolderListItem_Drop;
+        root.Drop += SnippetRow_Drop;
 
         var contextMenu = new MenuFlyout();
-        contextMenu.Items.Add(CreateMenuItem(RenameFolder_Click));
+        contextMenu.Items.Add(CreateMenuItem(RenameFolderMenuItem_Click));
         contextMenu.Items.Add(CreateMenuItem(CtxAddTextSnippet_Click));
         contextMenu.Items.Add(CreateMenuItem(CtxAddImageSnippet_Click));
         contextMenu.Items.Add(CreateMenuItem(CtxAddFileSnippet_Click));
         contextMenu.Items.Add(CreateMenuItem(CtxAddFolderSnippet_Click));
-        contextMenu.Items.Add(CreateMenuItem(DeleteFolder_Click));
+        contextMenu.Items.Add(CreateMenuItem(SnippetDeleteFolder_Click));
         root.ContextFlyout = contextMenu;
 
         var view = new FolderItemView();

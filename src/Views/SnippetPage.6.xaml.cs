@@ -61,7 +61,7 @@ public sealed partial class SnippetPage : Page
         }
     }
 
-    private async Task AddFileSnippet_Click(object sender, RoutedEventArgs e)
+    private async Task AddFileSnippetAsync(object sender, RoutedEventArgs e)
     {
         // Without a selected folder there is nowhere to store the snippet, so the picker is never
         // shown; the same guard opens the folder and image handlers.
@@ -160,7 +160,7 @@ public sealed partial class SnippetPage : Page
         }
     }
 
-    private async Task AddFolderSnippet_Click(object sender, RoutedEventArgs e)
+    private async Task AddFolderSnippetAsync(object sender, RoutedEventArgs e)
     {
         if (ViewModel.SelectedFolder == null) return;
 
@@ -234,99 +234,6 @@ public sealed partial class SnippetPage : Page
                 var dataService = App.GetService<IDataService>();
                 dataService.CreateSnippet(snippet);
                 
-                ViewModel.LoadSnippets();
-                ViewModel.RefreshFolderBadge();
-            }
-        }
-        finally
-        {
-            App.MainWindow?.SetDialogOpen(false);
-        }
-    }
-
-    private async Task AddImageFromFile_Click(object sender, RoutedEventArgs e)
-    {
-        if (ViewModel.SelectedFolder == null) return;
-
-        App.MainWindow?.SetDialogOpen(true);
-        try
-        {
-            var picker = new FileOpenPicker
-            {
-                ViewMode = PickerViewMode.Thumbnail,
-                SuggestedStartLocation = PickerLocationId.PicturesLibrary
-            };
-            picker.FileTypeFilter.Add(".jpg");
-            picker.FileTypeFilter.Add(".jpeg");
-            picker.FileTypeFilter.Add(".png");
-            picker.FileTypeFilter.Add(".gif");
-            picker.FileTypeFilter.Add(".webp");
-
-            var hwnd = WinRT.Interop.WindowNative.GetWindowHandle(App.MainWindow!);
-            WinRT.Interop.InitializeWithWindow.Initialize(picker, hwnd);
-
-            var file = await picker.PickSingleFileAsync();
-            if (file == null) return;
-
-            // The file bytes are copied up front so that the stored snippet holds the image data
-            // itself rather than a reference to the file.
-            var stream = await file.OpenStreamForReadAsync();
-            var memoryStream = new MemoryStream();
-            await stream.CopyToAsync(memoryStream);
-
-            // The dialog is built before its content and buttons, which are assigned once the
-            // preview panel exists; the result is the same as setting everything in the
-            // initializer.
-            var dialog = new ContentDialog
-            {
-                Title = Copyra.Services.Lang.Get("SnippetDlg_AddImageSnippet"),
-                XamlRoot = this.XamlRoot
-            };
-
-            var titleBox = new TextBox
-            {
-                Header = Copyra.Services.Lang.Get("SnippetDlg_SnippetName"),
-                PlaceholderText = file.DisplayName
-            };
-
-            var image = new Image
-            {
-                Width = 200,
-                Height = 200,
-                Source = new BitmapImage(new Uri(file.Path)),
-                Stretch = Microsoft.UI.Xaml.Media.Stretch.Uniform
-            };
-
-            var panel = new StackPanel { Spacing = 8 };
-            panel.Children.Add(titleBox);
-            panel.Children.Add(new TextBlock { Text = Copyra.Services.Lang.Get("SnippetDlg_Preview"), Margin = new Microsoft.UI.Xaml.Thickness(0, 8, 0, 4) });
-            panel.Children.Add(image);
-
-            dialog.Content = panel;
-            dialog.PrimaryButtonText = Copyra.Services.Lang.Get("Common_Add");
-            dialog.CloseButtonText = Copyra.Services.Lang.Get("Common_Cancel");
-            dialog.DefaultButton = ContentDialogButton.Primary;
-
-            if (await dialog.ShowAsync() == ContentDialogResult.Primary)
-            {
-                // DisplayName is the file name without extension, for example "photo" for
-                // "photo.png", while ImageFormat keeps the extension including its dot, here
-                // ".png".
-                var snippet = new SnippetItem
-                {
-                    FolderId = ViewModel.SelectedFolder.Id,
-                    Title = string.IsNullOrWhiteSpace(titleBox.Text) ? file.DisplayName : titleBox.Text,
-                    SnippetType = SnippetType.Image,
-                    ImageData = memoryStream.ToArray(),
-                    ImageFormat = file.FileType
-                };
-
-                var dataService = App.GetService<IDataService>();
-                dataService.CreateSnippet(snippet);
-                
-                // The image is loaded for the new snippet before the list reload, in the same
-                // order as the other steps.
-                await LoadSnippetImage(snippet);
                 ViewModel.LoadSnippets();
                 ViewModel.RefreshFolderBadge();
             }

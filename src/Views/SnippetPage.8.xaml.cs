@@ -83,7 +83,7 @@ public sealed partial class SnippetPage : Page
             picker.FileTypeFilter.Add(".webp");
 
             // WinUI 3 requires HWND initialization for FileOpenPicker
-            var window = ((App)Application.Current).m_window;
+            var window = App.MainWindow;
             var hwnd = WinRT.Interop.WindowNative.GetWindowHandle(window);
             // Without tying the picker to the main window handle, the picker call fails in a
             // desktop WinUI 3 app.
@@ -92,14 +92,14 @@ public sealed partial class SnippetPage : Page
             var file = await picker.PickSingleFileAsync();
             if (file is not null)
             {
-                var imageService = App.GetService<IImageStorageService>();
+                var imageService = App.GetService<IDataService>();
 
                 // The original and the thumbnail are saved as soon as the user picks, before Save
                 // or Cancel is known; the dialog result decides later whether they are kept or
                 // deleted.
-                var (originalData, thumbnailData) = await imageService.ProcessImageFromFileAsync(file.Path);
-                newImagePath = imageService.SaveImage(originalData);
-                newThumbnailPath = imageService.SaveImage(thumbnailData, isThumbnail: true);
+                var originalData = await System.IO.File.ReadAllBytesAsync(file.Path);
+                newImagePath = imageService.SaveImage(originalData, file.FileType.TrimStart('.'));
+                newThumbnailPath = imageService.SaveThumbnail(originalData, 80, 80);
 
                 // Picking again overwrites newImagePath and newThumbnailPath, so only the last
                 // pick is tracked and later deleted on cancel.
@@ -184,7 +184,7 @@ public sealed partial class SnippetPage : Page
             folderPicker.FileTypeFilter.Add("*");
 
             // WinUI 3 requires HWND initialization
-            var window = ((App)Application.Current).m_window;
+            var window = App.MainWindow;
             var hwnd = WinRT.Interop.WindowNative.GetWindowHandle(window);
             WinRT.Interop.InitializeWithWindow.Initialize(folderPicker, hwnd);
 

@@ -12,7 +12,7 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Navigation;
 using Microsoft.UI.Xaml.Media.Animation;
-using Windows.System;
+using VirtualKey = Windows.System.VirtualKey;
 using Windows.UI.Core;
 using Microsoft.UI.Input;
 
@@ -327,7 +327,7 @@ namespace Copyra.Views
 
 
 
-            RequestWindowResize(isExpanding: false);
+            RequestWindowResize(expanded: false);
 
 
             // Queued so dimming is recomputed after the containers are regenerated.
