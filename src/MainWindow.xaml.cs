@@ -19,6 +19,7 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private static readonly Dictionary<string, Type> PageTypes = new()
     {
+        ["Snippets"] = typeof(Views.SnippetPage),
     };
 
     private int _navigationLevel;

@@ -1,4 +1,6 @@
+using System.ComponentModel;
 using Copyra.Models;
+using Copyra.ViewModels;
 using Microsoft.UI;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -59,13 +61,36 @@ public sealed partial class SnippetPage : Page
         root.Children.Add(MainContentGrid);
 
         Content = root;
+        ViewModel.PropertyChanged += SyncTreeFromViewModel;
     }
+
+    /// <summary>
+    /// The tree has no bindings, so the view model's selections and text-only flag are carried to
+    /// it here; the lists' SelectionChanged handlers carry the selections back.
+    /// </summary>
+    private void SyncTreeFromViewModel(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(SnippetViewModel.SelectedFolder))
+            FolderListView.SelectedItem = ViewModel.SelectedFolder;
+        else if (e.PropertyName == nameof(SnippetViewModel.SelectedSnippet))
+            SnippetListView.SelectedItem = ViewModel.SelectedSnippet;
+        else if (e.PropertyName == nameof(SnippetViewModel.IsTargetTextOnly))
+            SnippetTextOnlyWarningText.Visibility = ToVisibility(ViewModel.IsTargetTextOnly);
+    }
+
+    /// <summary>
+    /// The flags become visibility through the app's converter, called directly as for the rows.
+    /// </summary>
+    private Visibility ToVisibility(bool value) =>
+        (Visibility)LookupConverter("BoolToVisibilityConverter").Convert(value, typeof(Visibility), null, null);
 
     private Grid CreateSnippetPanel()
     {
-        SnippetListView.ItemTemplate = CreateItemTemplate();
+        SnippetListView.ItemTemplate = CreateItemTemplate("SnippetNumberText");
         SnippetListView.IsItemClickEnabled = true;
         SnippetListView.CanDragItems = true;
+        SnippetListView.CanReorderItems = true;
+        SnippetListView.AllowDrop = true;
         SnippetListView.DragItemsStarting += SnippetListView_DragItemsStarting;
         SnippetListView.DragItemsCompleted += SnippetListView_DragItemsCompleted;
         SnippetListView.ItemClick += SnippetListView_ItemClick;
@@ -80,6 +105,16 @@ public sealed partial class SnippetPage : Page
         emptyPanel.Children.Add(EmptySnippetFolderText);
         emptyPanel.Children.Add(EmptySnippetFolderHintText);
 
+        // Selection is carried back only while the page is loaded: the view model outlives the page.
+        SnippetListView.ItemsSource = ViewModel.Snippets;
+        SnippetListView.SelectionChanged += (_, _) =>
+        {
+            if (IsLoaded) ViewModel.SelectedSnippet = SnippetListView.SelectedItem as SnippetItem;
+        };
+        ViewModel.Snippets.CollectionChanged += (_, _) => emptyPanel.Visibility = ToVisibility(ViewModel.IsSnippetsEmpty);
+        emptyPanel.Visibility = ToVisibility(ViewModel.IsSnippetsEmpty);
+        SnippetTextOnlyWarningText.Visibility = ToVisibility(ViewModel.IsTargetTextOnly);
+
         AddTextSnippetMenuItem.Click += AddTextSnippet_Click;
         AddImageSnippetMenuItem.Click += AddImageSnippet_Click;
         AddFileSnippetMenuItem.Click += AddFileSnippet_Click;
@@ -91,6 +126,7 @@ public sealed partial class SnippetPage : Page
         addSnippetMenu.Items.Add(AddFileSnippetMenuItem);
         addSnippetMenu.Items.Add(AddFolderSnippetMenuItem);
         AddSnippetButton.Flyout = addSnippetMenu;
+        AddSnippetButton.Content = new SymbolIcon(Symbol.Add);
 
         var panel = new Grid();
         // Row 0 holds both the list and the empty-state panel, overlaid in the same cell.
@@ -108,9 +144,11 @@ public sealed partial class SnippetPage : Page
 
     private Grid CreateFolderPanel()
     {
-        FolderListView.ItemTemplate = CreateItemTemplate();
+        FolderListView.ItemTemplate = CreateItemTemplate("FolderNumberText");
         FolderListView.IsItemClickEnabled = true;
         FolderListView.CanDragItems = true;
+        FolderListView.CanReorderItems = true;
+        FolderListView.AllowDrop = true;
         FolderListView.DragItemsCompleted += FolderListView_DragItemsCompleted;
         FolderListView.ItemClick += FolderListView_ItemClick;
         FolderListView.ContainerContentChanging += FolderListView_ContainerContentChanging;
@@ -126,31 +164,46 @@ public sealed partial class SnippetPage : Page
         };
         noFoldersPanel.Children.Add(NoFoldersText);
         noFoldersPanel.Children.Add(NoFoldersHintText);
-        noFoldersPanel.Children.Add(NewFolderButton);
 
-        // The list and the no-folders panel are overlaid in the same cell.
+        FolderListView.ItemsSource = ViewModel.Folders;
+        FolderListView.SelectionChanged += (_, _) =>
+        {
+            if (IsLoaded) ViewModel.SelectedFolder = FolderListView.SelectedItem as SnippetFolder;
+        };
+        ViewModel.Folders.CollectionChanged += (_, _) => noFoldersPanel.Visibility = ToVisibility(ViewModel.IsFoldersEmpty);
+        noFoldersPanel.Visibility = ToVisibility(ViewModel.IsFoldersEmpty);
+
+        // The list and the no-folders panel are overlaid in the same cell; the New-folder button
+        // sits below them, so it stays reachable once folders exist.
         var panel = new Grid();
+        panel.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+        panel.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        Grid.SetRow(NewFolderButton, 1);
         panel.Children.Add(FolderListView);
         panel.Children.Add(noFoldersPanel);
+        panel.Children.Add(NewFolderButton);
         return panel;
     }
 
     /// <summary>
-    /// Both lists use this bare template, and each container gets its own empty Grid that the
+    /// Both lists use this bare template, and each container gets its own Grid that the
     /// ContainerContentChanging handlers fill in code. WinUI has no code-only DataTemplate builder,
-    /// so it is parsed from XAML.
+    /// so it is parsed from XAML. The Grid holds only the row number label, in column 2, declared
+    /// here so that FindName finds it by its name in the template's namescope.
     /// </summary>
-    private static DataTemplate CreateItemTemplate() =>
+    private static DataTemplate CreateItemTemplate(string numberTextName) =>
         (DataTemplate)XamlReader.Load(
-            "<DataTemplate xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\"><Grid /></DataTemplate>"
+            "<DataTemplate xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" xmlns:x=\"http://schemas.microsoft.com/winfx/2006/xaml\"><Grid>"
+                + "<TextBlock x:Name=\"" + numberTextName + "\" Grid.Column=\"2\" VerticalAlignment=\"Center\" Margin=\"8,0,0,0\" />"
+                + "</Grid></DataTemplate>"
         );
 
     /// <summary>
-    /// The item gets only its click handler here.
+    /// The item gets only its text and its click handler here.
     /// </summary>
-    private static MenuFlyoutItem CreateMenuItem(RoutedEventHandler click)
+    private static MenuFlyoutItem CreateMenuItem(string textKey, RoutedEventHandler click)
     {
-        var item = new MenuFlyoutItem();
+        var item = new MenuFlyoutItem { Text = Copyra.Services.Lang.Get(textKey) };
         item.Click += click;
         return item;
     }
@@ -191,18 +244,20 @@ public sealed partial class SnippetPage : Page
     private SnippetItemView CreateSnippetItemView(Grid root)
     {
         var contextMenu = new MenuFlyout();
-        contextMenu.Items.Add(CreateMenuItem(UseSnippet_Click));
-        contextMenu.Items.Add(CreateMenuItem(CopySnippet_Click));
-        contextMenu.Items.Add(CreateMenuItem(EditSnippet_Click));
-        contextMenu.Items.Add(CreateMenuItem(SnippetDeleteSnippet_Click));
+        contextMenu.Items.Add(CreateMenuItem("Snippet_CopyAndPaste", UseSnippet_Click));
+        contextMenu.Items.Add(CreateMenuItem("Snippet_CopyOnly", CopySnippet_Click));
+        contextMenu.Items.Add(CreateMenuItem("Snippet_Edit", EditSnippet_Click));
+        contextMenu.Items.Add(CreateMenuItem("Snippet_Delete", SnippetDeleteSnippet_Click));
         root.ContextFlyout = contextMenu;
 
         var view = new SnippetItemView();
 
         // Column 0 is sized to its content and holds the swatch, thumbnail and icon in the same
-        // cell. Column 1 takes the remaining width for the texts.
+        // cell. Column 1 takes the remaining width for the texts. Column 2 holds the template's
+        // row number.
         root.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        root.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
         var texts = new StackPanel();
         Grid.SetColumn(texts, 1);
@@ -278,19 +333,20 @@ public sealed partial class SnippetPage : Page
         root.Drop += SnippetRow_Drop;
 
         var contextMenu = new MenuFlyout();
-        contextMenu.Items.Add(CreateMenuItem(RenameFolderMenuItem_Click));
-        contextMenu.Items.Add(CreateMenuItem(CtxAddTextSnippet_Click));
-        contextMenu.Items.Add(CreateMenuItem(CtxAddImageSnippet_Click));
-        contextMenu.Items.Add(CreateMenuItem(CtxAddFileSnippet_Click));
-        contextMenu.Items.Add(CreateMenuItem(CtxAddFolderSnippet_Click));
-        contextMenu.Items.Add(CreateMenuItem(SnippetDeleteFolder_Click));
+        contextMenu.Items.Add(CreateMenuItem("Snippet_Rename", RenameFolderMenuItem_Click));
+        contextMenu.Items.Add(CreateMenuItem("Snippet_AddText", CtxAddTextSnippet_Click));
+        contextMenu.Items.Add(CreateMenuItem("Snippet_AddImage", CtxAddImageSnippet_Click));
+        contextMenu.Items.Add(CreateMenuItem("Snippet_AddFile", CtxAddFileSnippet_Click));
+        contextMenu.Items.Add(CreateMenuItem("Snippet_AddFolder", CtxAddFolderSnippet_Click));
+        contextMenu.Items.Add(CreateMenuItem("Snippet_DeleteFolder", SnippetDeleteFolder_Click));
         root.ContextFlyout = contextMenu;
 
         var view = new FolderItemView();
 
         // The title fills the remaining width and the count stays right-aligned at its natural
-        // width.
+        // width, followed by the template's row number.
         root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        root.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         root.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         Grid.SetColumn(view.SnippetCountText, 1);
         root.Children.Add(view.TitleText);

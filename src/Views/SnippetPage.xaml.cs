@@ -57,6 +57,7 @@ namespace Copyra.Views
         private void ApplyLocalization()
         {
             SnippetTitleText.Text = Lang.Get("Snippet_Title");
+            NewFolderButtonText.Text = Lang.Get("Snippet_NewFolder");
             NewFolderButton.SetValue(ToolTipService.ToolTipProperty, Lang.Get("Snippet_NewFolder"));
             AddSnippetButton.SetValue(ToolTipService.ToolTipProperty, Lang.Get("Snippet_AddSnippet"));
             AddTextSnippetMenuItem.Text = Lang.Get("Snippet_AddText");
