@@ -316,8 +316,11 @@ public sealed partial class SnippetPage : Page
             root.Tag = view;
         }
 
-        view.TitleText.Text = folder.Title ?? string.Empty;
-        view.SnippetCountText.Text = folder.SnippetCount.ToString();
+        // The row follows its folder, so a rename or a new snippet count shows at once.
+        if (view.Folder != null) view.Folder.PropertyChanged -= view.ShowFolder;
+        view.Folder = folder;
+        folder.PropertyChanged += view.ShowFolder;
+        view.ShowFolder(folder, null);
     }
 
     private FolderItemView CreateFolderItemView(Grid root)
@@ -373,5 +376,12 @@ public sealed partial class SnippetPage : Page
     {
         public TextBlock TitleText { get; } = new();
         public TextBlock SnippetCountText { get; } = new();
+        public SnippetFolder? Folder { get; set; }
+
+        public void ShowFolder(object? sender, PropertyChangedEventArgs? e)
+        {
+            TitleText.Text = Folder?.Title ?? string.Empty;
+            SnippetCountText.Text = Folder?.SnippetCount.ToString() ?? string.Empty;
+        }
     }
 }
