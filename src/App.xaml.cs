@@ -36,6 +36,10 @@ public partial class App : Application
         services.AddSingleton<ISyncService, SyncService>();
         services.AddSingleton<ILicenseService, LicenseService>();
         services.AddSingleton<IUpdateService, UpdateService>();
+        services.AddSingleton<IClipboardService, ClipboardService>();
+        services.AddSingleton<IPasteService, PasteService>();
+        services.AddSingleton<IHotKeyService, HotKeyService>();
+        services.AddSingleton<ITrayService, TrayService>();
         services.AddSingleton<MainViewModel>();
         services.AddSingleton<SnippetViewModel>();
         services.AddSingleton<SettingsViewModel>();

@@ -91,7 +91,7 @@ public class SnippetItem
     [BsonIgnore]
     public string? ColorValue => IsColorCode ? Content.Trim() : null;
 
-    private static bool IsColorString(string s)
+    internal static bool IsColorString(string s)
     {
         // Hex accepts exactly 3, 6 or 8 digits; rgb/rgba channels allow up to three digits, so
         // values such as 999 pass this check.
