@@ -3,6 +3,7 @@ using Copyra.Services;
 using Copyra.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Xaml;
+using WinRT.Interop;
 
 namespace Copyra;
 
@@ -57,7 +58,45 @@ public partial class App : Application
 
         MainWindow = new MainWindow();
         UpdateTheme(settings.Theme);
-        MainWindow.Activate();
+
+        GetService<IClipboardService>().StartMonitoring();
+        var hotKeys = GetService<IHotKeyService>();
+        hotKeys.Initialize(WindowNative.GetWindowHandle(MainWindow));
+        hotKeys.SetupDefaultHotKeys();
+        StartTray();
+
+        // The start-up entry launches with --startup: stay in the tray and say so.
+        if (Environment.GetCommandLineArgs().Contains("--startup"))
+        {
+            var data = GetService<IDataService>();
+            var snippetCount = data.GetFolders().Sum(f => data.GetSnippets(f.Id.ToString()).Count());
+            GetService<ITrayService>().ShowNotification("Copyra", Lang.Format("Startup_Message", data.GetClipCount(), snippetCount));
+        }
+        else
+        {
+            MainWindow.Activate();
+        }
+    }
+
+    /// <summary>
+    /// Tray menu: show the window, open settings, exit; Settings.ShowTrayIcon shows or hides the icon.
+    /// </summary>
+    private static void StartTray()
+    {
+        var tray = GetService<ITrayService>();
+        var settingsService = GetService<ISettingsService>();
+        tray.ShowWindowRequested += (_, _) => MainWindow?.ShowWindow();
+        tray.SettingsRequested += (_, _) => MainWindow?.ShowWindow("Settings");
+        tray.ExitRequested += (_, _) => ExitApplication();
+        tray.Initialize();
+
+        void ApplyTrayIcon()
+        {
+            if (settingsService.Settings.ShowTrayIcon) tray.Show();
+            else tray.Hide();
+        }
+        ApplyTrayIcon();
+        settingsService.SettingsChanged += (_, _) => ApplyTrayIcon();
     }
 
     /// <summary>

@@ -24,6 +24,7 @@ public sealed partial class MainWindow : Window
 
     private int _navigationLevel;
     private bool _isDialogOpen;
+    private readonly SubclassProc _windowProc;
 
     public int NavPaneWidth => 160;
     public double FolderListWidth => 280;
@@ -51,8 +52,42 @@ public sealed partial class MainWindow : Window
             HideToTray();
         };
 
+        // WM_HOTKEY 经窗口过程交给快捷键服务
+        _windowProc = WindowProc;
+        SetWindowSubclass(GetWindowHandle(), _windowProc, 1, 0);
+        App.GetService<IHotKeyService>().HotKeyPressed += OnHotKeyPressed;
+
         SetExpandedMode(false);
         NavView.SelectedItem = NavView.MenuItems[0];
+    }
+
+    private nint WindowProc(nint hWnd, uint msg, nint wParam, nint lParam, nuint id, nuint refData)
+    {
+        if (App.GetService<IHotKeyService>().ProcessMessage(msg, wParam, lParam))
+            return 0;
+        return DefSubclassProc(hWnd, msg, wParam, lParam);
+    }
+
+    /// <summary>
+    /// 历史/片段快捷键：先记下当前前台窗口（粘贴目标），再在对应页面显示窗口；清除快捷键清空历史
+    /// </summary>
+    private void OnHotKeyPressed(object? sender, Models.HotKeyEventArgs e)
+    {
+        switch (e.Type)
+        {
+            case HotKeyType.HistoryMenu:
+                App.GetService<IPasteService>().SavePreviousForegroundWindow();
+                ShowWindow("History");
+                break;
+            case HotKeyType.SnippetMenu:
+                App.GetService<IPasteService>().SavePreviousForegroundWindow();
+                ShowWindow("Snippets");
+                break;
+            case HotKeyType.ClearHistory:
+                App.GetService<IClipboardService>().ClearHistory();
+                App.GetService<ViewModels.MainViewModel>().RefreshCommand.Execute(null);
+                break;
+        }
     }
 
     private void ApplyLocalization()
@@ -185,4 +220,12 @@ public sealed partial class MainWindow : Window
 
     [DllImport("user32.dll")]
     private static extern bool SetForegroundWindow(nint hwnd);
+
+    private delegate nint SubclassProc(nint hWnd, uint msg, nint wParam, nint lParam, nuint id, nuint refData);
+
+    [DllImport("comctl32.dll")]
+    private static extern bool SetWindowSubclass(nint hWnd, SubclassProc proc, nuint id, nuint refData);
+
+    [DllImport("comctl32.dll")]
+    private static extern nint DefSubclassProc(nint hWnd, uint msg, nint wParam, nint lParam);
 }
