@@ -65,6 +65,7 @@ public class MainViewModelTests
         _settings.Sync.Enabled = true;
         _settings.Sync.SyncFolderPath = syncDir;
         _settings.Sync.SyncClipHistory = true;
+        _settings.StoreTypes.Image = true;
         var sync = App.GetService<ISyncService>();
         sync.Start();
         try
