@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using H.NotifyIcon.Core;
 
 namespace Copyra.Services;
@@ -7,7 +8,8 @@ namespace Copyra.Services;
 /// </summary>
 public class TrayService : ITrayService, IDisposable
 {
-    private TrayIconWithContextMenu? _trayIcon;
+    private TrayIcon? _trayIcon;
+    private PopupMenu? _menu;
     private System.Drawing.Icon? _icon;
 
     public event EventHandler? ShowWindowRequested;
@@ -15,31 +17,40 @@ public class TrayService : ITrayService, IDisposable
     public event EventHandler? ExitRequested;
 
     /// <summary>
-    /// 在 UI 线程调用：托盘的消息窗口建在调用线程上，菜单和双击事件也在该线程触发
+    /// 在 UI 线程调用：托盘的消息窗口建在调用线程上（不用另开线程的 TrayIconWithContextMenu），
+    /// 所以菜单和双击事件都在 UI 线程触发，Show/ShowNotification 可以紧接着调用
     /// </summary>
     public void Initialize()
     {
         if (_trayIcon != null) return;
         _icon = System.Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath!);
-        _trayIcon = new TrayIconWithContextMenu
+        _menu = new PopupMenu
+        {
+            Items =
+            {
+                new PopupMenuItem(Lang.Get("Tray_Show"), (_, _) => ShowWindowRequested?.Invoke(this, EventArgs.Empty)),
+                new PopupMenuItem(Lang.Get("Tray_Settings"), (_, _) => SettingsRequested?.Invoke(this, EventArgs.Empty)),
+                new PopupMenuSeparator(),
+                new PopupMenuItem(Lang.Get("Tray_Exit"), (_, _) => ExitRequested?.Invoke(this, EventArgs.Empty))
+            }
+        };
+        _trayIcon = new TrayIcon
         {
             Icon = _icon?.Handle ?? 0,
-            ToolTip = Lang.Get("Tray_Tooltip"),
-            ContextMenu = new PopupMenu
-            {
-                Items =
-                {
-                    new PopupMenuItem(Lang.Get("Tray_Show"), (_, _) => ShowWindowRequested?.Invoke(this, EventArgs.Empty)),
-                    new PopupMenuItem(Lang.Get("Tray_Settings"), (_, _) => SettingsRequested?.Invoke(this, EventArgs.Empty)),
-                    new PopupMenuSeparator(),
-                    new PopupMenuItem(Lang.Get("Tray_Exit"), (_, _) => ExitRequested?.Invoke(this, EventArgs.Empty))
-                }
-            }
+            ToolTip = Lang.Get("Tray_Tooltip")
         };
         _trayIcon.MessageWindow.MouseEventReceived += (_, e) =>
         {
             if (e.MouseEvent == MouseEvent.IconLeftDoubleClick)
+            {
                 ShowWindowRequested?.Invoke(this, EventArgs.Empty);
+            }
+            else if (e.MouseEvent == MouseEvent.IconRightMouseUp)
+            {
+                // 菜单所有者须在前台，点别处时菜单才会关闭
+                SetForegroundWindow(_trayIcon.WindowHandle);
+                _menu.Show(_trayIcon.WindowHandle, e.Point.X, e.Point.Y);
+            }
         };
         _trayIcon.Create();
     }
@@ -58,4 +69,7 @@ public class TrayService : ITrayService, IDisposable
         _icon = null;
         GC.SuppressFinalize(this);
     }
+
+    [DllImport("user32.dll")]
+    private static extern bool SetForegroundWindow(nint hWnd);
 }
