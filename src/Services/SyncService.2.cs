@@ -82,12 +82,6 @@ public class SyncService : ISyncService, IDisposable
         _watcher = null;
         _dataService.ResetImagesDirectory();
 
-        // A timer callback can still be inside SyncNowAsync while stopping; the release is done
-        // only when the count is zero so the (1, 1) semaphore is never pushed past its maximum of
-        // one.
-        if (_syncSemaphore.CurrentCount == 0)
-            _syncSemaphore.Release();
-
         SyncStatusChanged?.Invoke(this, "stopped");
     }
 
@@ -1466,8 +1460,7 @@ public class SyncService : ISyncService, IDisposable
     {
         if (_isDisposed) return;
         _isDisposed = true;
-        // Stop also releases the semaphore if a sync still holds it and resets the images
-        // directory.
+        // Stop also resets the images directory.
         Stop();
         GC.SuppressFinalize(this);
     }

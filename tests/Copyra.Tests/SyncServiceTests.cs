@@ -53,6 +53,32 @@ public class SyncServiceTests : IDisposable
         Assert.Null(data.GetClipById(clip.Id.ToString()));
     }
 
+    [Fact]
+    public async Task StopDuringASyncLeavesThatSyncTheOnlyOneRunning()
+    {
+        var sync = App.GetService<ISyncService>();
+        var entered = 0;
+        Task? second = null;
+        void OnStatus(object? sender, string status)
+        {
+            if (status != "syncing" || ++entered > 1) return;
+            sync.Stop();
+            second = sync.SyncNowAsync();
+        }
+
+        sync.SyncStatusChanged += OnStatus;
+        try
+        {
+            await sync.SyncNowAsync();
+            await second!;
+        }
+        finally
+        {
+            sync.SyncStatusChanged -= OnStatus;
+        }
+        Assert.Equal(1, entered);
+    }
+
     private static string TempDir()
     {
         var dir = Path.Combine(Path.GetTempPath(), "copyra-sync-" + Guid.NewGuid().ToString("N"));
