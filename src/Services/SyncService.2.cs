@@ -1167,12 +1167,12 @@ public class SyncService : ISyncService, IDisposable
             var thumbnailPath = _dataService.SaveThumbnail(imageData,
                 _settingsService.Settings.ThumbnailWidth, _settingsService.Settings.ThumbnailHeight);
 
-            // Model properties bound to the UI are set on the dispatcher thread; the database
-            // update below runs right away on this thread.
+            // The paths are set before the database update below; the event is raised on the
+            // dispatcher thread.
+            clip.ImagePath = imagePath;
+            clip.ThumbnailPath = thumbnailPath;
             App.MainWindow?.DispatcherQueue.TryEnqueue(() =>
             {
-                clip.ImagePath = imagePath;
-                clip.ThumbnailPath = thumbnailPath;
                 ClipImported?.Invoke(this, clip);
             });
 
@@ -1207,9 +1207,9 @@ public class SyncService : ISyncService, IDisposable
                         if (imageData.Length == 0) continue;
                         var thumbnailPath = _dataService.SaveThumbnail(imageData, thumbWidth, thumbHeight);
 
+                        clip.ThumbnailPath = thumbnailPath;
                         App.MainWindow?.DispatcherQueue.TryEnqueue(() =>
                         {
-                            clip.ThumbnailPath = thumbnailPath;
                             ClipImported?.Invoke(this, clip);
                         });
 
@@ -1234,10 +1234,7 @@ public class SyncService : ISyncService, IDisposable
                         if (imageData.Length == 0) continue;
                         var thumbnailPath = _dataService.SaveThumbnail(imageData, thumbWidth, thumbHeight);
 
-                        App.MainWindow?.DispatcherQueue.TryEnqueue(() =>
-                        {
-                            snippet.ThumbnailPath = thumbnailPath;
-                        });
+                        snippet.ThumbnailPath = thumbnailPath;
 
                         _dataService.UpdateSnippet(snippet);
                     }

@@ -79,6 +79,65 @@ public class SyncServiceTests : IDisposable
         Assert.Equal(1, entered);
     }
 
+    [Fact]
+    public async Task ThumbnailsPatchedAfterALateImageAreSaved()
+    {
+        var data = App.GetService<IDataService>();
+        var sync = App.GetService<ISyncService>();
+        _mine.Sync.SyncImages = true;
+        var otherSettings = new OtherMachineSettings(_shared);
+        otherSettings.Settings.Sync.SyncImages = true;
+        using var otherData = new DataService(TempDir());
+        using var other = new SyncService(otherSettings, otherData);
+
+        // The other machine shares an image clip and an image snippet whose image file arrives late.
+        var png = TestImages.Png(30, 30);
+        var clip = new ClipItem { PrimaryType = ClipDataType.Image, DataHash = Guid.NewGuid().ToString("N"), ImagePath = otherData.SaveImage(png) };
+        var folder = new SnippetFolder { Title = "Image folder" };
+        var snippet = new SnippetItem { FolderId = folder.Id, SnippetType = SnippetType.Image, ImagePath = clip.ImagePath };
+        otherData.SaveClip(clip);
+        otherData.CreateFolder(folder);
+        otherData.CreateSnippet(snippet);
+        await other.SyncNowAsync();
+        var sharedImage = Path.Combine(_shared, "CopyraSync", "images", Path.GetFileName(clip.ImagePath));
+        File.Delete(sharedImage);
+        await sync.SyncNowAsync();
+
+        File.WriteAllBytes(sharedImage, png);
+        otherData.SaveClip(new ClipItem { TextContent = "next", DataHash = Guid.NewGuid().ToString("N") });
+        await other.SyncNowAsync();
+        await sync.SyncNowAsync();
+
+        for (var i = 0; i < 100 && (data.GetClipById(clip.Id.ToString())?.ThumbnailPath == null || data.GetSnippet(snippet.Id.ToString())?.ThumbnailPath == null); i++)
+            await Task.Delay(100);
+        Assert.True(File.Exists(data.GetClipById(clip.Id.ToString())!.ThumbnailPath));
+        Assert.True(File.Exists(data.GetSnippet(snippet.Id.ToString())!.ThumbnailPath));
+    }
+
+    [Fact]
+    public async Task ThumbnailsPatchedWhenTheWatcherSeesAnImageAreSaved()
+    {
+        var data = App.GetService<IDataService>();
+        var sync = App.GetService<ISyncService>();
+        _mine.Sync.SyncImages = true;
+        var image = Path.Combine(_shared, "CopyraSync", "images", Guid.NewGuid() + ".png");
+        var clip = new ClipItem { PrimaryType = ClipDataType.Image, ImagePath = image };
+        data.SaveClip(clip);
+
+        sync.Start();
+        try
+        {
+            File.WriteAllBytes(image, TestImages.Png(30, 30));
+            for (var i = 0; i < 40 && data.GetClipById(clip.Id.ToString())?.ThumbnailPath == null; i++)
+                await Task.Delay(100);
+        }
+        finally
+        {
+            sync.Stop();
+        }
+        Assert.True(File.Exists(data.GetClipById(clip.Id.ToString())!.ThumbnailPath));
+    }
+
     private static string TempDir()
     {
         var dir = Path.Combine(Path.GetTempPath(), "copyra-sync-" + Guid.NewGuid().ToString("N"));
