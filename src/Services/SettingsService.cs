@@ -127,7 +127,9 @@ public class SettingsService : ISettingsService
 
     public void ResetToDefaults()
     {
+        string machineId = _settings.Sync.MachineId;
         _settings = new AppSettings();
+        _settings.Sync.MachineId = machineId;
         Save(notify: true);
     }
 

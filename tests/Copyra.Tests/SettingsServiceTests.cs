@@ -58,4 +58,16 @@ public class SettingsServiceTests
         _settings.RemoveExcludedApp("notepad");
         Assert.False(_settings.IsAppExcluded("Notepad"));
     }
+
+    [Fact]
+    public void ResetToDefaultsKeepsTheSyncMachineId()
+    {
+        _settings.Settings.Sync.MachineId = "this-machine";
+        _settings.Settings.Sync.SyncFolderPath = "elsewhere";
+
+        _settings.ResetToDefaults();
+
+        Assert.Equal("this-machine", _settings.Settings.Sync.MachineId);
+        Assert.Equal(string.Empty, _settings.Settings.Sync.SyncFolderPath);
+    }
 }
