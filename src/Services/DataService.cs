@@ -835,7 +835,7 @@ namespace Copyra.Services
                 }
 
                 // 清理图片目录中无用的图片
-                var imageFiles = Directory.GetFiles(_imagesDirectory);
+                var imageFiles = Directory.GetFiles(_defaultImagesDirectory);
                 foreach (var file in imageFiles)
                 {
                     // 直接检查完整路径是否在使用中
