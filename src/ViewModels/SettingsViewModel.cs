@@ -1408,6 +1408,10 @@ public partial class SettingsViewModel : ViewModelBase
 
     partial void OnSyncFolderPathChanged(string value)
     {
+        if (_isLoading)
+        {
+            return;
+        }
         SaveSettings();
         // A changed folder while sync is on needs a stop and start so the service picks up the new
         // path.
