@@ -588,8 +588,9 @@ public partial class MainViewModel : ViewModelBase
 
         _pasteService.CopyAndPaste(item);
 
-        // 粘贴后移到活动文件夹
-        _dataService.MoveClipToActiveFolder(item.Id.ToString());
+        // 粘贴后移到活动文件夹 (仅当开启 MoveToTopOnSelect)
+        if (_settingsService.Settings.MoveToTopOnSelect)
+            _dataService.MoveClipToActiveFolder(item.Id.ToString());
 
         // 导出为无序列前缀的副本，确保粘贴后的新顺序能同步回去
         var movedClip = _dataService.GetClipById(item.Id.ToString());
