@@ -19,6 +19,7 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private static readonly Dictionary<string, Type> PageTypes = new()
     {
+        ["History"] = typeof(Views.HistoryPage),
         ["Snippets"] = typeof(Views.SnippetPage),
     };
 
