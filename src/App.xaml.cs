@@ -47,10 +47,21 @@ public partial class App : Application
         return services.BuildServiceProvider();
     }
 
-    protected override void OnLaunched(LaunchActivatedEventArgs args)
+    protected override async void OnLaunched(LaunchActivatedEventArgs args)
     {
         var settings = GetService<ISettingsService>().Settings;
         Lang.Current.CurrentLanguage = settings.Language;
+
+        // The activation window may be the only window; closing it must not end the program.
+        DispatcherShutdownMode = DispatcherShutdownMode.OnExplicitShutdown;
+        var licenseService = GetService<ILicenseService>();
+        if (await NeedsActivationAtStart(licenseService) && !await ActivateOrExit())
+            return;
+        licenseService.LicenseRevoked += (_, _) => MainWindow?.DispatcherQueue.TryEnqueue(async () =>
+        {
+            MainWindow.HideToTray();
+            await ActivateOrExit();
+        });
         if (settings.Sync.Enabled)
         {
             GetService<ISyncService>().Start();
@@ -97,6 +108,33 @@ public partial class App : Application
         }
         ApplyTrayIcon();
         settingsService.SettingsChanged += (_, _) => ApplyTrayIcon();
+    }
+
+    /// <summary>
+    /// The licence check at start: asks the server once (a network failure keeps the local state);
+    /// while the trial has expired or the key is revoked the program needs an activation first.
+    /// </summary>
+    public static async Task<bool> NeedsActivationAtStart(ILicenseService licenseService)
+    {
+        await licenseService.CheckMachineStatusOnline();
+        return licenseService.Status is LicenseStatus.TrialExpired or LicenseStatus.Revoked;
+    }
+
+    /// <summary>
+    /// Shows the activation window; the program exits when it closes without an activation.
+    /// </summary>
+    private static Task<bool> ActivateOrExit()
+    {
+        var closed = new TaskCompletionSource<bool>();
+        var window = new Views.ActivationWindow(markAsTrayActivation: false);
+        window.Closed += (_, _) =>
+        {
+            if (!window.IsActivated)
+                ExitApplication();
+            closed.SetResult(window.IsActivated);
+        };
+        window.Activate();
+        return closed.Task;
     }
 
     /// <summary>

@@ -20,7 +20,9 @@ public sealed partial class MainWindow : Window
     private static readonly Dictionary<string, Type> PageTypes = new()
     {
         ["History"] = typeof(Views.HistoryPage),
+        ["Search"] = typeof(Views.SearchPage),
         ["Snippets"] = typeof(Views.SnippetPage),
+        ["Settings"] = typeof(Views.SettingsPage),
     };
 
     private int _navigationLevel;

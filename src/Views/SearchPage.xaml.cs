@@ -13,6 +13,8 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using Windows.System;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
+using VirtualKey = Windows.System.VirtualKey;
 
 namespace Copyra.Views;
 
