@@ -62,6 +62,7 @@ public partial class App : Application
             MainWindow.HideToTray();
             await ActivateOrExit();
         });
+
         if (settings.Sync.Enabled)
         {
             GetService<ISyncService>().Start();
