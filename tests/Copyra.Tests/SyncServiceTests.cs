@@ -87,7 +87,8 @@ public class SyncServiceTests : IDisposable
         _mine.Sync.SyncImages = true;
         var otherSettings = new OtherMachineSettings(_shared);
         otherSettings.Settings.Sync.SyncImages = true;
-        using var otherData = new DataService(TempDir());
+        // Not disposed: a sync starts thumbnail patching in the background, which may still be using it.
+        var otherData = new DataService(TempDir());
         using var other = new SyncService(otherSettings, otherData);
 
         // The other machine shares an image clip and an image snippet whose image file arrives late.
