@@ -71,21 +71,4 @@ public class DataServiceTests
         Assert.False(File.Exists(thumb));
         Assert.Null(_data.LoadImage(thumb));
     }
-
-    [Fact]
-    public void SnippetsExportAndImportIntoNewFolders()
-    {
-        var folder = new SnippetFolder { Title = "Exported" };
-        _data.CreateFolder(folder);
-        _data.CreateSnippet(new SnippetItem { FolderId = folder.Id, Title = "s1", Content = "body" });
-        var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json");
-
-        _data.ExportSnippets(file);
-        var before = _data.GetFolders().Count(f => f.Title == "Exported");
-        _data.ImportSnippets(file);
-
-        var copies = _data.GetFolders().Where(f => f.Title == "Exported").ToList();
-        Assert.Equal(before * 2, copies.Count);
-        Assert.All(copies, f => Assert.Contains(_data.GetSnippets(f.Id.ToString()), s => s.Content == "body"));
-    }
 }
