@@ -632,6 +632,9 @@ public partial class MainViewModel : ViewModelBase
     private async Task DeleteItem(ClipItem? item)
     {
         if (item == null) return;
+        // 删除的是选中条目时退出条目模式，Enter 不再粘贴已删除的条目
+        if (SelectedItem?.Id == item.Id)
+            ExitItemSelectionMode();
         // The viewed folder id is saved before the reload, because LoadFoldersAsync would
         // otherwise reselect the active folder.
         var currentFolderId = SelectedFolder?.Id;

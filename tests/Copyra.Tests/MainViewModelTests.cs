@@ -99,6 +99,16 @@ public class MainViewModelTests
     }
 
     [Fact]
+    public async Task DeletingTheSelectedItemLeavesItemSelection()
+    {
+        _vm.MoveRightCommand.Execute(null);
+        await _vm.DeleteItemCommand.ExecuteAsync(_vm.SelectedItem);
+
+        Assert.False(_vm.IsItemSelectionMode);
+        Assert.Null(_vm.SelectedItem);
+    }
+
+    [Fact]
     public async Task ClearingAFolderDeletesOnlyItsItems()
     {
         _vm.MoveDownCommand.Execute(null);
