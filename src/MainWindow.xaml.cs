@@ -87,8 +87,8 @@ public sealed partial class MainWindow : Window
                 ShowWindow("Snippets");
                 break;
             case HotKeyType.ClearHistory:
-                App.GetService<IClipboardService>().ClearHistory();
-                App.GetService<ViewModels.MainViewModel>().RefreshCommand.Execute(null);
+                ShowWindow("History");
+                App.GetService<ViewModels.MainViewModel>().ClearAllHistoryCommand.Execute(null);
                 break;
         }
     }
