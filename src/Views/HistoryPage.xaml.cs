@@ -246,6 +246,7 @@ public sealed partial class HistoryPage : Page
                 ViewModel.MoveRightCommand.Execute(null);
                 return true;
             case VirtualKey.Left:
+            case VirtualKey.Escape:
                 // 条目模式 → 文件夹；展开的面板 → 收起；否则回到左侧导航
                 if (ViewModel.IsItemSelectionMode)
                     ViewModel.MoveLeftCommand.Execute(null);
@@ -260,6 +261,12 @@ public sealed partial class HistoryPage : Page
                     ViewModel.PastePlainTextCommand.Execute(ViewModel.SelectedItem);
                 else
                     ViewModel.ConfirmSelectionCommand.Execute(null);
+                return true;
+            case VirtualKey.Home:
+            case VirtualKey.End:
+            case VirtualKey.PageUp:
+            case VirtualKey.PageDown:
+                // ViewModel 没有这些移动，吞掉以免列表自己的选中与 ViewModel 不一致
                 return true;
         }
 
