@@ -46,7 +46,7 @@ public class ClipboardService : IClipboardService
     }
 
     /// <summary>
-    /// 本程序写剪贴板前调用：下一次变化是自己写入的，不记录
+    /// 本程序写剪贴板后调用：下一次变化是自己写入的，不记录
     /// </summary>
     public void IncrementChangeCount() => Interlocked.Increment(ref _ownWrites);
 
