@@ -45,7 +45,7 @@ namespace Copyra.Services
             // 初始化数据库
             var dbPath = Path.Combine(_dataDirectory, DatabaseFileName);
             // Shared connection mode lets more than one LiteDatabase instance open the same file.
-            _database = new LiteDatabase($"Filename={dbPath};Connection=shared");
+            _database = new LiteDatabase($"Filename={dbPath};Connection=shared", new BsonMapper { TrimWhitespace = false });
             
             // 初始化集合
             _clips = _database.GetCollection<ClipItem>(ClipsCollection);

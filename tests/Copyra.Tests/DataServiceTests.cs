@@ -55,6 +55,19 @@ public class DataServiceTests
     }
 
     [Fact]
+    public void SnippetAndClipTextKeepItsWhitespace()
+    {
+        const string text = "    for (;;) {}\n";
+        var snippet = new SnippetItem { Content = text };
+        _data.CreateSnippet(snippet);
+        var clip = new ClipItem { TextContent = text };
+        _data.SaveClip(clip);
+
+        Assert.Equal(text, _data.GetSnippet(snippet.Id.ToString())!.Content);
+        Assert.Equal(text, _data.GetClipById(clip.Id.ToString())!.TextContent);
+    }
+
+    [Fact]
     public void ImagesAndThumbnailsAreStoredAndOrphansRemoved()
     {
         var png = TestImages.Png(40, 20);
