@@ -198,17 +198,26 @@ public sealed partial class SnippetPage : Page
                 {
                     ViewMode = PickerViewMode.List,
                     SuggestedStartLocation = PickerLocationId.ComputerFolder,
+                    FileTypeFilter = { "*" },
                 };
                 var hwnd = WindowNative.GetWindowHandle(App.MainWindow);
                 InitializeWithWindow.Initialize(picker, hwnd);
 
-                var files = await picker.PickMultipleFilesAsync();
-                if (files != null && files.Count > 0)
+                App.MainWindow?.SetDialogOpen(true);
+                try
                 {
-                    // A new pick replaces the whole list rather than appending to it. Cancelling
-                    // the picker or choosing nothing keeps the previous selection.
-                    updatedPaths = files.Select(f => f.Path).ToList();
-                    fileListText.Text = string.Join("\n", files.Select(f => f.Name));
+                    var files = await picker.PickMultipleFilesAsync();
+                    if (files != null && files.Count > 0)
+                    {
+                        // A new pick replaces the whole list rather than appending to it. Cancelling
+                        // the picker or choosing nothing keeps the previous selection.
+                        updatedPaths = files.Select(f => f.Path).ToList();
+                        fileListText.Text = string.Join("\n", files.Select(f => f.Name));
+                    }
+                }
+                finally
+                {
+                    App.MainWindow?.SetDialogOpen(false);
                 }
             };
 

@@ -89,21 +89,29 @@ public sealed partial class SnippetPage : Page
             // desktop WinUI 3 app.
             WinRT.Interop.InitializeWithWindow.Initialize(picker, hwnd);
 
-            var file = await picker.PickSingleFileAsync();
-            if (file is not null)
+            App.MainWindow?.SetDialogOpen(true);
+            try
             {
-                var imageService = App.GetService<IDataService>();
+                var file = await picker.PickSingleFileAsync();
+                if (file is not null)
+                {
+                    var imageService = App.GetService<IDataService>();
 
-                // The original and the thumbnail are saved as soon as the user picks, before Save
-                // or Cancel is known; the dialog result decides later whether they are kept or
-                // deleted.
-                var originalData = await System.IO.File.ReadAllBytesAsync(file.Path);
-                newImagePath = imageService.SaveImage(originalData, file.FileType.TrimStart('.'));
-                newThumbnailPath = imageService.SaveThumbnail(originalData, 80, 80);
+                    // The original and the thumbnail are saved as soon as the user picks, before Save
+                    // or Cancel is known; the dialog result decides later whether they are kept or
+                    // deleted.
+                    var originalData = await System.IO.File.ReadAllBytesAsync(file.Path);
+                    newImagePath = imageService.SaveImage(originalData, file.FileType.TrimStart('.'));
+                    newThumbnailPath = imageService.SaveThumbnail(originalData, 80, 80);
 
-                // Picking again overwrites newImagePath and newThumbnailPath, so only the last
-                // pick is tracked and later deleted on cancel.
-                try { previewImage.Source = new BitmapImage(new Uri(newImagePath)); } catch { }
+                    // Picking again overwrites newImagePath and newThumbnailPath, so only the last
+                    // pick is tracked and later deleted on cancel.
+                    try { previewImage.Source = new BitmapImage(new Uri(newImagePath)); } catch { }
+                }
+            }
+            finally
+            {
+                App.MainWindow?.SetDialogOpen(false);
             }
         };
 
@@ -188,11 +196,19 @@ public sealed partial class SnippetPage : Page
             var hwnd = WinRT.Interop.WindowNative.GetWindowHandle(window);
             WinRT.Interop.InitializeWithWindow.Initialize(folderPicker, hwnd);
 
-            var folder = await folderPicker.PickSingleFolderAsync();
-            if (folder is not null)
+            App.MainWindow?.SetDialogOpen(true);
+            try
             {
-                updatedPath = folder.Path;
-                pathText.Text = updatedPath;
+                var folder = await folderPicker.PickSingleFolderAsync();
+                if (folder is not null)
+                {
+                    updatedPath = folder.Path;
+                    pathText.Text = updatedPath;
+                }
+            }
+            finally
+            {
+                App.MainWindow?.SetDialogOpen(false);
             }
         };
 
