@@ -647,7 +647,7 @@ public sealed partial class SnippetPage : Page
     {
         if (sender is Grid grid)
         {
-            grid.Background = null;
+            grid.Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent);
             grid.Opacity = 1.0;
         }
     }

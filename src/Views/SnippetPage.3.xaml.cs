@@ -112,6 +112,7 @@ public sealed partial class SnippetPage : Page
             if (IsLoaded) ViewModel.SelectedSnippet = SnippetListView.SelectedItem as SnippetItem;
         };
         ViewModel.Snippets.CollectionChanged += (_, _) => emptyPanel.Visibility = ToVisibility(ViewModel.IsSnippetsEmpty);
+        ViewModel.Snippets.CollectionChanged += (_, _) => RefreshSnippetNumberLabels();
         emptyPanel.Visibility = ToVisibility(ViewModel.IsSnippetsEmpty);
         SnippetTextOnlyWarningText.Visibility = ToVisibility(ViewModel.IsTargetTextOnly);
 
@@ -171,6 +172,7 @@ public sealed partial class SnippetPage : Page
             if (IsLoaded) ViewModel.SelectedFolder = FolderListView.SelectedItem as SnippetFolder;
         };
         ViewModel.Folders.CollectionChanged += (_, _) => noFoldersPanel.Visibility = ToVisibility(ViewModel.IsFoldersEmpty);
+        ViewModel.Folders.CollectionChanged += (_, _) => RefreshFolderNumberLabels();
         noFoldersPanel.Visibility = ToVisibility(ViewModel.IsFoldersEmpty);
 
         // The list and the no-folders panel are overlaid in the same cell; the New-folder button

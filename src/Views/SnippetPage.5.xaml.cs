@@ -119,7 +119,7 @@ namespace Copyra.Views
             {
                 // The row's drag-over highlight is cleared first, so it resets even when the drop
                 // is rejected below.
-                grid.Background = null;
+                grid.Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent);
                 grid.Opacity = 1.0;
             }
 
