@@ -26,16 +26,22 @@ internal static class ApiEndpoints
     };
 
     /// <summary>
-    /// 获取许可证基础 URL（支持备用）；环境变量 COPYRA_LICENSE_URL 设置时只用它（指向本机的替身服务器）
+    /// 获取许可证基础 URL（支持备用）；仅 Debug 版本中环境变量 COPYRA_LICENSE_URL 设置时只用它（指向本机的替身服务器）
     /// </summary>
     public static string[] GetLicenseBaseUrls() =>
-        Environment.GetEnvironmentVariable("COPYRA_LICENSE_URL") is { Length: > 0 } url ? [url] : LicenseBaseUrls;
+#if DEBUG
+        Environment.GetEnvironmentVariable("COPYRA_LICENSE_URL") is { Length: > 0 } url ? [url] :
+#endif
+        LicenseBaseUrls;
 
     /// <summary>
-    /// 获取版本信息 URL（支持备用）；环境变量 COPYRA_VERSION_URL 设置时只用它（指向本机的替身服务器）
+    /// 获取版本信息 URL（支持备用）；仅 Debug 版本中环境变量 COPYRA_VERSION_URL 设置时只用它（指向本机的替身服务器）
     /// </summary>
     public static string[] GetVersionJsonUrls() =>
-        Environment.GetEnvironmentVariable("COPYRA_VERSION_URL") is { Length: > 0 } url ? [url] : VersionJsonUrls;
+#if DEBUG
+        Environment.GetEnvironmentVariable("COPYRA_VERSION_URL") is { Length: > 0 } url ? [url] :
+#endif
+        VersionJsonUrls;
 
     /// <summary>
     /// 尝试从多个 URL 发送 POST 请求，直到成功
