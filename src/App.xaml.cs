@@ -112,12 +112,14 @@ public partial class App : Application
     }
 
     /// <summary>
-    /// The licence check at start: asks the server once (a network failure keeps the local state);
-    /// while the trial has expired or the key is revoked the program needs an activation first.
+    /// The licence check at start: asks the server once (a network failure keeps the local state),
+    /// and registers or restores a trial with it, so the server's start date counts; while the trial
+    /// has expired or the key is revoked the program needs an activation first.
     /// </summary>
     public static async Task<bool> NeedsActivationAtStart(ILicenseService licenseService)
     {
-        await licenseService.CheckMachineStatusOnline();
+        if ((await licenseService.CheckMachineStatusOnline()).Success && licenseService.Status == LicenseStatus.Trial)
+            await licenseService.RegisterOrRestoreTrial();
         return licenseService.Status is LicenseStatus.TrialExpired or LicenseStatus.Revoked;
     }
 

@@ -51,6 +51,17 @@ public class AppLicenseCheckTests : IDisposable
         }
     }
 
+    [Fact]
+    public async Task TheStartCheckRegistersThisMachinesTrial()
+    {
+        using (var server = new LicenseServerStub(_trialsFile))
+        {
+            Environment.SetEnvironmentVariable("COPYRA_LICENSE_URL", server.Url);
+            Assert.False(await App.NeedsActivationAtStart(_license));
+        }
+        Assert.Contains(_license.GetMachineFingerprint(), File.ReadAllText(_trialsFile));
+    }
+
     private async Task<bool> StartWithServerTrial(DateTime started)
     {
         File.WriteAllText(_trialsFile, $"{{\"{_license.GetMachineFingerprint()}\":\"{started:O}\"}}");
