@@ -33,6 +33,12 @@ public class SnippetFolder : INotifyPropertyChanged
     public long CreatedAt { get; set; } = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 
     /// <summary>
+    /// Set when the folder is renamed; a folder saved without one counts as updated at CreatedAt.
+    /// </summary>
+    private long _updatedAt;
+    public long UpdatedAt { get => _updatedAt > 0 ? _updatedAt : CreatedAt; set => _updatedAt = value; }
+
+    /// <summary>
     /// Snippets are not stored with the folder (BsonIgnore); the list is filled by the caller after
     /// loading.
     /// </summary>

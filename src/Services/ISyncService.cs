@@ -79,7 +79,7 @@ public interface ISyncService : IDisposable
     void NotifySnippetFolderDeleted(string folderId);
 
     /// <summary>
-    /// 清空同步数据；clearAllMachinesClips 为 true 时清除所有机器的剪贴板数据
+    /// 清空同步的剪贴板数据（文本块不动）；clearAllMachinesClips 为 true 时清除所有机器的剪贴板数据
     /// </summary>
     void ClearSyncData(bool clearAllMachinesClips = false);
 

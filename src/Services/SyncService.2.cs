@@ -225,6 +225,9 @@ public class SyncService : ISyncService, IDisposable
             {
                 var existingJson = File.ReadAllText(fileName);
                 if (existingJson == newJson) return;
+                // Another machine's shared copy that is newer or equal is left for the import, as in SyncClips.
+                var existing = JsonSerializer.Deserialize<SyncSnippetItem>(existingJson, _jsonOptions);
+                if (existing != null && item.UpdatedAt <= existing.UpdatedAt && existing.MachineId != syncItem.MachineId) return;
             }
 
             File.WriteAllText(fileName, newJson);
@@ -261,6 +264,8 @@ public class SyncService : ISyncService, IDisposable
             {
                 var existingJson = File.ReadAllText(fileName);
                 if (existingJson == newJson) return;
+                var existing = JsonSerializer.Deserialize<SyncSnippetFolder>(existingJson, _jsonOptions);
+                if (existing != null && folder.UpdatedAt <= existing.UpdatedAt && existing.MachineId != syncFolder.MachineId) return;
             }
 
             File.WriteAllText(fileName, newJson);
@@ -313,31 +318,10 @@ public class SyncService : ISyncService, IDisposable
                         var syncItem = JsonSerializer.Deserialize<SyncClipItem>(json, _jsonOptions);
                         if (syncItem == null) continue;
                         // Unless every machine's clips are being cleared, only clips written by
-                        // this machine are tombstoned and removed; snippets are always limited to
-                        // this machine.
+                        // this machine are tombstoned and removed; snippets are left alone.
                         if (!clearAllMachinesClips && syncItem.MachineId != machineId) continue;
 
                         tombstones.Add(new SyncTombstone { Id = syncItem.Id, Type = "clip", DeletedAt = timestamp, MachineId = machineId });
-                        if (!string.IsNullOrEmpty(syncItem.ImageFileName))
-                            deletedImageFiles.Add(syncItem.ImageFileName);
-                        File.Delete(file);
-                    }
-                    catch (Exception) { }
-                }
-            }
-
-            var snippetsDir = Path.Combine(syncRoot, SnippetsSubFolder);
-            if (Directory.Exists(snippetsDir))
-            {
-                foreach (var file in Directory.GetFiles(snippetsDir, "*.json"))
-                {
-                    try
-                    {
-                        var json = File.ReadAllText(file);
-                        var syncItem = JsonSerializer.Deserialize<SyncSnippetItem>(json, _jsonOptions);
-                        if (syncItem == null || syncItem.MachineId != machineId) continue;
-
-                        tombstones.Add(new SyncTombstone { Id = syncItem.Id, Type = "snippet", DeletedAt = timestamp, MachineId = machineId });
                         if (!string.IsNullOrEmpty(syncItem.ImageFileName))
                             deletedImageFiles.Add(syncItem.ImageFileName);
                         File.Delete(file);
@@ -622,13 +606,13 @@ public class SyncService : ISyncService, IDisposable
                 var local = _dataService.GetFolders().FirstOrDefault(f => f.Id == folderId);
                 if (local != null)
                 {
-                    // Folders keep no update time of their own; the exported UpdatedAt is the
-                    // CreatedAt value, so a remote folder replaces title and enabled state only
-                    // when its creation time is later than the local one.
-                    if (syncFolder.UpdatedAt > local.CreatedAt)
+                    // A remote folder replaces title and enabled state only when it was renamed
+                    // later than the local one.
+                    if (syncFolder.UpdatedAt > local.UpdatedAt)
                     {
                         local.Title = syncFolder.Title;
                         local.IsEnabled = syncFolder.IsEnabled;
+                        local.UpdatedAt = syncFolder.UpdatedAt;
                         _dataService.UpdateFolder(local);
                         hasChanges = true;
                     }
@@ -798,7 +782,7 @@ public class SyncService : ISyncService, IDisposable
             CreatedAt = folder.CreatedAt,
             HotKey = folder.HotKey,
             MachineId = machineId,
-            UpdatedAt = folder.CreatedAt
+            UpdatedAt = folder.UpdatedAt
         };
     }
 
@@ -811,6 +795,7 @@ public class SyncService : ISyncService, IDisposable
             IsEnabled = syncFolder.IsEnabled,
             Title = syncFolder.Title,
             CreatedAt = syncFolder.CreatedAt,
+            UpdatedAt = syncFolder.UpdatedAt,
             HotKey = syncFolder.HotKey
         };
     }
@@ -1431,10 +1416,11 @@ public class SyncService : ISyncService, IDisposable
         var local = _dataService.GetFolders().FirstOrDefault(f => f.Id == folderId);
         if (local != null)
         {
-            if (syncFolder.UpdatedAt > local.CreatedAt)
+            if (syncFolder.UpdatedAt > local.UpdatedAt)
             {
                 local.Title = syncFolder.Title;
                 local.IsEnabled = syncFolder.IsEnabled;
+                local.UpdatedAt = syncFolder.UpdatedAt;
                 _dataService.UpdateFolder(local);
 
                 SnippetImported?.Invoke(this, new SnippetSyncEventArgs { FoldersChanged = true });

@@ -201,6 +201,7 @@ public partial class SnippetViewModel : ViewModelBase
     {
         if (SelectedFolder == null || string.IsNullOrWhiteSpace(newName)) return;
         SelectedFolder.Title = newName;
+        SelectedFolder.UpdatedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         _dataService.UpdateFolder(SelectedFolder);
         _syncService.Value.ExportSnippetFolder(SelectedFolder);
     }

@@ -1,5 +1,6 @@
 using Copyra.Models;
 using Copyra.Services;
+using Copyra.ViewModels;
 using Xunit;
 
 namespace Copyra.Tests;
@@ -51,6 +52,72 @@ public class SyncServiceTests : IDisposable
         await sync.SyncNowAsync();
 
         Assert.Null(data.GetClipById(clip.Id.ToString()));
+    }
+
+    [Fact]
+    public async Task AnEditReachesTheOtherMachineAndStays()
+    {
+        var data = App.GetService<IDataService>();
+        var sync = App.GetService<ISyncService>();
+        var folder = new SnippetFolder { Title = "Letters" };
+        data.CreateFolder(folder);
+        var snippet = new SnippetItem { FolderId = folder.Id, Content = "Dear all,", UpdatedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 60 };
+        data.CreateSnippet(snippet);
+        using var otherData = new DataService(TempDir());
+        using var other = new SyncService(new OtherMachineSettings(_shared), otherData);
+        await sync.SyncNowAsync();
+        await other.SyncNowAsync();
+
+        snippet.Content = "Dear team,";
+        snippet.UpdatedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        data.UpdateSnippet(snippet);
+        await sync.SyncNowAsync();
+        await other.SyncNowAsync();
+        await sync.SyncNowAsync();
+
+        Assert.Equal("Dear team,", otherData.GetSnippet(snippet.Id.ToString())!.Content);
+        Assert.Equal("Dear team,", data.GetSnippet(snippet.Id.ToString())!.Content);
+    }
+
+    [Fact]
+    public async Task AFolderRenamedHereIsRenamedOnTheOtherMachine()
+    {
+        var sync = App.GetService<ISyncService>();
+        var folder = new SnippetFolder { Title = "Old name", CreatedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 60 };
+        App.GetService<IDataService>().CreateFolder(folder);
+        using var otherData = new DataService(TempDir());
+        using var other = new SyncService(new OtherMachineSettings(_shared), otherData);
+        await sync.SyncNowAsync();
+        await other.SyncNowAsync();
+
+        var vm = App.GetService<SnippetViewModel>();
+        vm.SelectedFolder = folder;
+        vm.RenameFolderCommand.Execute("New name");
+        await other.SyncNowAsync();
+
+        Assert.Equal("New name", otherData.GetFolders().Single(f => f.Id == folder.Id).Title);
+    }
+
+    [Fact]
+    public async Task ClearingClipsOnAllDevicesKeepsTheSnippets()
+    {
+        var data = App.GetService<IDataService>();
+        var sync = App.GetService<ISyncService>();
+        var folder = new SnippetFolder { Title = "Kept" };
+        data.CreateFolder(folder);
+        var snippet = new SnippetItem { FolderId = folder.Id, Content = "kept" };
+        data.CreateSnippet(snippet);
+        using var otherData = new DataService(TempDir());
+        using var other = new SyncService(new OtherMachineSettings(_shared), otherData);
+        await sync.SyncNowAsync();
+        await other.SyncNowAsync();
+
+        sync.ClearSyncData(clearAllMachinesClips: true);
+        await other.SyncNowAsync();
+        await sync.SyncNowAsync();
+
+        Assert.NotNull(otherData.GetSnippet(snippet.Id.ToString()));
+        Assert.NotNull(data.GetSnippet(snippet.Id.ToString()));
     }
 
     [Fact]
