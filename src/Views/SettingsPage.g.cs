@@ -31,6 +31,8 @@ namespace Copyra.Views
 
             // 绑定排除程序列表变化事件
             ViewModel.ExcludedApps.CollectionChanged += (_, _) => UpdateExcludedAppsEmptyVisibility();
+            // 行容器生成时设置移除按钮文本（ApplyLocalization 时容器可能尚未生成）
+            ExcludedAppsListView.ContainerContentChanging += (_, args) => SetExcludedAppRemoveButtonText(args.ItemContainer);
         }
 
         private async void OnLoaded(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
@@ -83,6 +85,7 @@ namespace Copyra.Views
             ExcludedAppsSubtitle.Text = Copyra.Services.Lang.Get("Settings_ExcludedApps");
             ExcludedAppsHintText.Text = Copyra.Services.Lang.Get("Settings_ExcludedAppsHint");
             AddExcludedAppButton.Content = Copyra.Services.Lang.Get("Settings_ExcludedAppsBrowse");
+            ExcludedAppsEmptyText.Text = Copyra.Services.Lang.Get("Settings_ExcludedAppsEmpty");
             UpdateExcludedAppsRemoveButtonText();
 
             DataSubtitle.Text = Copyra.Services.Lang.Get("Settings_Data");
@@ -342,16 +345,20 @@ namespace Copyra.Views
 
         private void UpdateExcludedAppsRemoveButtonText()
         {
-            var removeText = Copyra.Services.Lang.Get("Settings_ExcludedAppsRemove");
             foreach (var item in ExcludedAppsListView.Items)
             {
-                if (ExcludedAppsListView.ContainerFromItem(item) is Microsoft.UI.Xaml.Controls.ListViewItem container &&
-                    container.ContentTemplateRoot is Microsoft.UI.Xaml.Controls.Grid root &&
-                    root.Children.Count > 1 &&
-                    root.Children[1] is Microsoft.UI.Xaml.Controls.Button btn)
-                {
-                    btn.Content = removeText;
-                }
+                SetExcludedAppRemoveButtonText(ExcludedAppsListView.ContainerFromItem(item));
+            }
+        }
+
+        private static void SetExcludedAppRemoveButtonText(Microsoft.UI.Xaml.DependencyObject? container)
+        {
+            if (container is Microsoft.UI.Xaml.Controls.ListViewItem item &&
+                item.ContentTemplateRoot is Microsoft.UI.Xaml.Controls.Grid root &&
+                root.Children.Count > 1 &&
+                root.Children[1] is Microsoft.UI.Xaml.Controls.Button btn)
+            {
+                btn.Content = Copyra.Services.Lang.Get("Settings_ExcludedAppsRemove");
             }
         }
     }
