@@ -302,10 +302,9 @@ public partial class SettingsViewModel : ViewModelBase
     {
         try
         {
-            // The size is read from the directory the settings service reports, not the
-            // DataDirectory shown on the page. A missing file shows 0 KB; an I/O error shows a
-            // localised unknown text.
-            var dataDir = _settingsService.GetDataDirectory();
+            // The size is read from the data service's directory, where the database lives. A
+            // missing file shows 0 KB; an I/O error shows a localised unknown text.
+            var dataDir = _dataService.DataDirectory;
             var dbPath = System.IO.Path.Combine(dataDir, "copyra.db");
             if (System.IO.File.Exists(dbPath))
             {
@@ -620,11 +619,8 @@ public partial class SettingsViewModel : ViewModelBase
         var folder = await picker.PickSingleFolderAsync();
         if (folder != null)
         {
+            // Saved with the restart hint by OnCustomDataDirectoryChanged.
             CustomDataDirectory = folder.Path;
-            // The new data directory is only saved here and is not applied to the running data
-            // service, hence the restart hint.
-            SaveSettings();
-            await ShowRestartHintAsync();
         }
     }
 
@@ -644,10 +640,9 @@ public partial class SettingsViewModel : ViewModelBase
         var result = await dialog.ShowAsync();
         if (result == ContentDialogResult.Primary)
         {
-            // An empty custom directory means the default location is used after a restart.
+            // An empty custom directory means the default location is used after a restart; the
+            // change is saved with the restart hint by OnCustomDataDirectoryChanged.
             CustomDataDirectory = string.Empty;
-            SaveSettings();
-            await ShowRestartHintAsync();
         }
     }
 
@@ -729,6 +724,9 @@ public partial class SettingsViewModel : ViewModelBase
         _settingsService.ResetToDefaults();
         _hotKeyService.SetupDefaultHotKeys();
         LoadSettings();
+        // Loading skips the theme and language handlers, so the reset values are applied here.
+        App.UpdateTheme(Theme);
+        Lang.Current.CurrentLanguage = Language;
     }
 
     [RelayCommand]
@@ -1112,6 +1110,11 @@ public partial class SettingsViewModel : ViewModelBase
         try
         {
             var config = _settingsService.ImportConfig(file.Path);
+            if (config == null)
+            {
+                await ShowMessageDialogAsync(Lang.Get("SettingsDlg_ImportFailed"), Lang.Format("SettingsDlg_ImportFailedMsg", file.Path));
+                return;
+            }
             var hadSnippets = false;
             if (config?.SnippetFolders != null)
             {
@@ -1137,9 +1140,12 @@ public partial class SettingsViewModel : ViewModelBase
                 hadSnippets = true;
             }
 
-            // Settings are reloaded first so the view reflects imported values, then hotkeys are
+            // Settings are reloaded first so the view reflects imported values, and the imported
+            // theme and language are applied (loading skips their handlers); then hotkeys are
             // registered again from the imported configuration.
             LoadSettings();
+            App.UpdateTheme(Theme);
+            Lang.Current.CurrentLanguage = Language;
             _hotKeyService.SetupDefaultHotKeys();
             if (hadSnippets)
             {
@@ -1380,6 +1386,18 @@ public partial class SettingsViewModel : ViewModelBase
             return;
         }
         SaveSettings();
+    }
+
+    partial void OnCustomDataDirectoryChanged(string value)
+    {
+        if (_isLoading)
+        {
+            return;
+        }
+        // The new data directory is only saved and is not applied to the running data service,
+        // hence the restart hint, shown on the main window's thread once the edit is done.
+        SaveSettings();
+        App.MainWindow?.DispatcherQueue.TryEnqueue(async () => await ShowRestartHintAsync());
     }
 
     partial void OnSyncEnabledChanged(bool value)

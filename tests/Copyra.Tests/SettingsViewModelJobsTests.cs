@@ -31,16 +31,45 @@ public class SettingsViewModelJobsTests
     }
 
     [Fact]
+    public async Task ATypedDataFolderIsSavedToSettingsJson()
+    {
+        await _viewModel.InitializeAsync();
+        var before = _viewModel.CustomDataDirectory;
+        try
+        {
+            // The restart hint goes to the main window, which these tests have none of.
+            _viewModel.CustomDataDirectory = Path.Combine(Path.GetTempPath(), "typed-data");
+
+            Assert.Equal(Path.Combine(Path.GetTempPath(), "typed-data"), new SettingsService().Settings.CustomDataDirectory);
+        }
+        finally
+        {
+            _viewModel.CustomDataDirectory = before;
+        }
+    }
+
+    [Fact]
+    public async Task TheDatabaseSizeIsReadFromTheCustomDataFolder()
+    {
+        await _viewModel.InitializeAsync();
+
+        var db = new FileInfo(Path.Combine(App.GetService<IDataService>().DataDirectory, "copyra.db"));
+        Assert.Equal($"{db.Length / 1024.0:0.##} KB", _viewModel.DatabaseSize);
+    }
+
+    [Fact]
     public async Task ResetPutsTheDefaultsBackInThePageAndTheFile()
     {
         await _viewModel.InitializeAsync();
         _viewModel.FolderCount = 5;
         _viewModel.SelectedThemeIndex = 2;
+        _viewModel.SelectedLanguageIndex = 2;
 
         _viewModel.ResetSettingsCommand.Execute(null);
 
         Assert.Equal(3, _viewModel.FolderCount);
         Assert.Equal("system", _viewModel.Theme);
+        Assert.Equal("zh-CN", Lang.Current.CurrentLanguage);
         var saved = new SettingsService().Settings;
         Assert.Equal(3, saved.FolderCount);
         Assert.Equal("system", saved.Theme);

@@ -20,6 +20,11 @@ internal static class TestSetup
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
         Environment.SetEnvironmentVariable("COPYRA_LICENSE_URL", ClosedUrl);
         Environment.SetEnvironmentVariable("COPYRA_VERSION_URL", ClosedUrl + "version.json");
+        // The database lives in a custom data folder, as after a user picks one; the data service
+        // is made at once, so a later reset of settings.json cannot move it back.
+        Directory.CreateDirectory(Path.Combine(dir, "Copyra"));
+        File.WriteAllText(Path.Combine(dir, "Copyra", "settings.json"), System.Text.Json.JsonSerializer.Serialize(new { customDataDirectory = Path.Combine(dir, "data") }));
+        App.GetService<Copyra.Services.IDataService>();
     }
 
     /// <summary>A loopback address nothing listens on.</summary>
