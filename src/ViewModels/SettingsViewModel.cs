@@ -1116,7 +1116,7 @@ public partial class SettingsViewModel : ViewModelBase
                 return;
             }
             var hadSnippets = false;
-            if (config?.SnippetFolders != null)
+            if (config.SnippetFolders != null)
             {
                 foreach (var folder in config.SnippetFolders)
                 {
