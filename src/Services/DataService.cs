@@ -841,7 +841,7 @@ namespace Copyra.Services
                     // 直接检查完整路径是否在使用中
                     if (!usedImagePaths.Contains(file))
                     {
-                        File.Delete(file);
+                        DeleteImage(file);
                     }
                 }
 
@@ -854,7 +854,7 @@ namespace Copyra.Services
                         // 直接检查完整路径是否在使用中
                         if (!usedImagePaths.Contains(file))
                         {
-                            File.Delete(file);
+                            DeleteImage(file);
                         }
                     }
                 }

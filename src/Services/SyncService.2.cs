@@ -303,7 +303,7 @@ public class SyncService : ISyncService, IDisposable
             if (string.IsNullOrEmpty(syncRoot)) return;
 
             var machineId = _settingsService.Settings.Sync.MachineId;
-            var tombstones = LoadTombstones(syncRoot);
+            var tombstones = LoadTombstones(syncRoot, throwOnError: true);
             var timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             var deletedImageFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
@@ -437,6 +437,8 @@ public class SyncService : ISyncService, IDisposable
         foreach (var clip in _dataService.GetClips().ToList())
         {
             if (clip.PrimaryType is ClipDataType.Files or ClipDataType.Folder) continue;
+            // A clip deleted on another machine is not written back before its tombstone applies.
+            if (deletedTombstoneIds.Contains(clip.Id.ToString())) continue;
 
             var filePath = Path.Combine(clipsDir, $"{clip.Id}.json");
             if (File.Exists(filePath))
@@ -571,7 +573,8 @@ public class SyncService : ISyncService, IDisposable
             tombstones.Where(t => t.Type == "folder").Select(t => t.Id));
 
         foreach (var folder in _dataService.GetFolders().ToList())
-            ExportSnippetFolder(folder);
+            if (!deletedFolderIds.Contains(folder.Id.ToString()))
+                ExportSnippetFolder(folder);
 
         if (skipImport) return hasChanges;
 
@@ -641,7 +644,8 @@ public class SyncService : ISyncService, IDisposable
         {
             var snippets = _dataService.GetSnippets(folder.Id.ToString()).ToList();
             foreach (var item in snippets)
-                ExportSnippet(item, folder.Id.ToString());
+                if (!deletedSnippetIds.Contains(item.Id.ToString()))
+                    ExportSnippet(item, folder.Id.ToString());
         }
 
         if (skipImport) return hasChanges;
@@ -946,7 +950,7 @@ public class SyncService : ISyncService, IDisposable
             var syncRoot = GetSyncRootPath();
             if (string.IsNullOrEmpty(syncRoot)) return;
 
-            var tombstones = LoadTombstones(syncRoot);
+            var tombstones = LoadTombstones(syncRoot, throwOnError: true);
             tombstones.Add(new SyncTombstone
             {
                 Id = id,
@@ -959,17 +963,18 @@ public class SyncService : ISyncService, IDisposable
         catch (Exception) { }
     }
 
-    private List<SyncTombstone> LoadTombstones(string syncRoot)
+    private List<SyncTombstone> LoadTombstones(string syncRoot, bool throwOnError = false)
     {
         var file = Path.Combine(syncRoot, TombstonesFile);
         if (!File.Exists(file)) return new List<SyncTombstone>();
         try
         {
             // A missing or unreadable tombstone file is read as an empty list, so one bad file
-            // does not stop a sync.
+            // does not stop a sync; a caller that saves the list back asks for the error instead,
+            // so a file that is locked or partly written is not overwritten with its own entries.
             return JsonSerializer.Deserialize<List<SyncTombstone>>(File.ReadAllText(file), _jsonOptions) ?? new();
         }
-        catch { return new List<SyncTombstone>(); }
+        catch when (!throwOnError) { return new List<SyncTombstone>(); }
     }
 
     private void SaveTombstones(string syncRoot, List<SyncTombstone> tombstones)
@@ -982,11 +987,11 @@ public class SyncService : ISyncService, IDisposable
     private void CleanupTombstones(string syncRoot, List<SyncTombstone> tombstones)
     {
         // Tombstones are kept for TombstoneRetentionDays (30) days and compared in Unix seconds; a
-        // machine that stays offline for longer may bring a deleted item back.
+        // machine that stays offline for longer may bring a deleted item back. The file is read
+        // again before saving, so a tombstone written by a delete during this sync is kept.
         var cutoff = DateTimeOffset.UtcNow.AddDays(-TombstoneRetentionDays).ToUnixTimeSeconds();
-        var cleaned = tombstones.Where(t => t.DeletedAt > cutoff).ToList();
-        if (cleaned.Count != tombstones.Count)
-            SaveTombstones(syncRoot, cleaned);
+        if (tombstones.Any(t => t.DeletedAt <= cutoff))
+            SaveTombstones(syncRoot, LoadTombstones(syncRoot, throwOnError: true).Where(t => t.DeletedAt > cutoff).ToList());
     }
 
     private bool IsEnabled()
@@ -1369,6 +1374,9 @@ public class SyncService : ISyncService, IDisposable
         if (syncItem.MachineId == machineId) return;
         if (syncItem.SnippetType is 2 or 3) return;
         if (TryParseObjectId(syncItem.Id) == null) return;
+        // As for clips, any tombstone with this id blocks the import.
+        var syncRootForSnippet = GetSyncRootPath();
+        if (!string.IsNullOrEmpty(syncRootForSnippet) && LoadTombstones(syncRootForSnippet).Any(t => t.Id == syncItem.Id)) return;
 
         var local = _dataService.GetSnippet(syncItem.Id);
         if (local != null)
@@ -1412,6 +1420,8 @@ public class SyncService : ISyncService, IDisposable
 
         var folderId = TryParseObjectId(syncFolder.Id);
         if (folderId == null) return;
+        var syncRootForFolder = GetSyncRootPath();
+        if (!string.IsNullOrEmpty(syncRootForFolder) && LoadTombstones(syncRootForFolder).Any(t => t.Id == syncFolder.Id)) return;
 
         var local = _dataService.GetFolders().FirstOrDefault(f => f.Id == folderId);
         if (local != null)

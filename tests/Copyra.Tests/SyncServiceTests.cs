@@ -52,6 +52,52 @@ public class SyncServiceTests : IDisposable
         await sync.SyncNowAsync();
 
         Assert.Null(data.GetClipById(clip.Id.ToString()));
+        Assert.False(File.Exists(Path.Combine(_shared, "CopyraSync", "clips", $"{clip.Id}.json")));
+    }
+
+    [Fact]
+    public void ADeleteLeavesATombstoneFileThatIsStillBeingWritten()
+    {
+        var sync = App.GetService<ISyncService>();
+        var tombstones = Path.Combine(_shared, "CopyraSync", "tombstones.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(tombstones)!);
+        const string partlyWritten = "[{\"id\": \"6578a1b2c3d4e5f601234567\", \"type\": \"clip\"";
+        File.WriteAllText(tombstones, partlyWritten);
+
+        sync.NotifyClipDeleted(LiteDB.ObjectId.NewObjectId().ToString());
+
+        Assert.Equal(partlyWritten, File.ReadAllText(tombstones));
+    }
+
+    [Fact]
+    public async Task TheWatcherDoesNotBringBackASnippetDeletedHere()
+    {
+        var data = App.GetService<IDataService>();
+        var sync = App.GetService<ISyncService>();
+        var folder = new SnippetFolder { Title = "Watched" };
+        data.CreateFolder(folder);
+        var deleted = new SnippetItem { FolderId = folder.Id, Content = "deleted here" };
+        data.CreateSnippet(deleted);
+        using var other = new SyncService(new OtherMachineSettings(_shared), new DataService(TempDir()));
+        var added = new SnippetItem { FolderId = folder.Id, Content = "added there" };
+
+        sync.Start();
+        try
+        {
+            data.DeleteSnippet(deleted.Id.ToString());
+            sync.NotifySnippetDeleted(deleted.Id.ToString());
+            other.ExportSnippet(deleted, folder.Id.ToString());
+            await Task.Delay(500);
+            other.ExportSnippet(added, folder.Id.ToString());
+            for (var i = 0; i < 40 && data.GetSnippet(added.Id.ToString()) == null; i++)
+                await Task.Delay(100);
+        }
+        finally
+        {
+            sync.Stop();
+        }
+        Assert.NotNull(data.GetSnippet(added.Id.ToString()));
+        Assert.Null(data.GetSnippet(deleted.Id.ToString()));
     }
 
     [Fact]
