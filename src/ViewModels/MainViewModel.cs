@@ -189,13 +189,15 @@ public partial class MainViewModel : ViewModelBase
             IsEmpty = TotalItemCount == 0;
 
             // The active folder is preferred, with the first folder as a fallback. When no folders
-            // exist at all, the previous SelectedFolder is left unchanged.
+            // exist at all, the previous SelectedFolder is left unchanged. Item selection ends,
+            // since its index and item belong to the replaced lists.
             var initialFolder = Folders.FirstOrDefault(f => f.IsActive) ?? Folders.FirstOrDefault();
             if (initialFolder != null)
             {
                 SelectedFolder = initialFolder;
                 SelectedFolderIndex = Folders.IndexOf(initialFolder);
             }
+            ExitItemSelectionMode();
         }
         finally
         {
@@ -300,11 +302,12 @@ public partial class MainViewModel : ViewModelBase
 
                     if (selectedItemId != null)
                     {
-                        // The item index is restored only when that item is still in the reloaded
+                        // Item selection is restored only when that item is still in the reloaded
                         // folder. Otherwise the selection stays as the reload left it.
                         var restoredItemIndex = restoredFolder.Items.FindIndex(i => i.Id == selectedItemId);
                         if (restoredItemIndex >= 0)
                         {
+                            IsItemSelectionMode = true;
                             SelectedItemIndex = restoredItemIndex;
                             SelectedItem = restoredFolder.Items[restoredItemIndex];
                         }
@@ -666,12 +669,20 @@ public partial class MainViewModel : ViewModelBase
 
         // 复制 ID 列表，避免在删除过程中修改集合导致 InvalidOperationException
         var ids = SelectedFolder.Items.Select(i => i.Id).ToList();
+        var currentFolderId = SelectedFolder.Id;
         foreach (var id in ids)
         {
             _clipboardService.DeleteClip(id.ToString());
         }
 
         await LoadFoldersAsync();
+
+        // As in DeleteItem, the cleared folder stays in view rather than the active one.
+        if (Folders.FirstOrDefault(f => f.Id == currentFolderId) is { } restoredFolder)
+        {
+            SelectedFolder = restoredFolder;
+            SelectedFolderIndex = Folders.IndexOf(restoredFolder);
+        }
     }
 
     /// <summary>

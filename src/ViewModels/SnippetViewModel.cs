@@ -69,8 +69,8 @@ public partial class SnippetViewModel : ViewModelBase
             if (e.FoldersChanged)
             {
                 // LoadFolders replaces every folder instance, so the selection is remembered by Id
-                // and matched again afterwards. If no folder has that Id, the old instance stays
-                // selected.
+                // and matched again afterwards. If no folder has that Id, LoadFolders has already
+                // selected the first folder, or none.
                 var selectedFolderId = SelectedFolder?.Id;
                 LoadFolders();
                 if (selectedFolderId != null)
@@ -135,12 +135,10 @@ public partial class SnippetViewModel : ViewModelBase
                 }
                 Folders.Add(folder);
             }
-            // An existing selection is kept. Setting a new one runs OnSelectedFolderChanged, which
-            // loads that folder's snippets.
-            if (Folders.Count > 0 && SelectedFolder == null)
-            {
-                SelectedFolder = Folders[0];
-            }
+            // An existing selection is kept as its new instance, or falls back to the first folder
+            // when it is gone. Setting a new one runs OnSelectedFolderChanged, which loads that
+            // folder's snippets.
+            SelectedFolder = Folders.FirstOrDefault(f => f.Id == SelectedFolder?.Id) ?? Folders.FirstOrDefault();
             OnPropertyChanged(nameof(IsFoldersEmpty));
         }
         catch (Exception)
@@ -161,7 +159,11 @@ public partial class SnippetViewModel : ViewModelBase
             // remain.
             Snippets.Clear();
 
-            if (SelectedFolder == null) return;
+            if (SelectedFolder == null)
+            {
+                OnPropertyChanged(nameof(IsSnippetsEmpty));
+                return;
+            }
 
             var snippets = _dataService.GetSnippets(SelectedFolder.Id.ToString()).ToList();
             foreach (var snippet in snippets)
@@ -226,6 +228,7 @@ public partial class SnippetViewModel : ViewModelBase
         {
             SelectedFolder = null;
         }
+        RefreshEmptyStates();
     }
 
     [RelayCommand]
@@ -313,6 +316,7 @@ public partial class SnippetViewModel : ViewModelBase
             SelectedSnippet = null;
         }
         RefreshFolderBadge();
+        OnPropertyChanged(nameof(IsSnippetsEmpty));
     }
 
     [RelayCommand]
@@ -366,6 +370,7 @@ public partial class SnippetViewModel : ViewModelBase
         Snippets.Remove(SelectedSnippet);
         SelectedSnippet = null;
         RefreshFolderBadge();
+        OnPropertyChanged(nameof(IsSnippetsEmpty));
 
         targetFolder.Snippets = _dataService.GetSnippets(targetFolder.Id.ToString()).ToList();
     }
@@ -382,8 +387,8 @@ public partial class SnippetViewModel : ViewModelBase
     {
         if (string.IsNullOrEmpty(filePath)) return;
         _dataService.ImportSnippets(filePath);
-        // The folders are reloaded after import. A current selection keeps pointing at its old
-        // instance.
+        // The folders are reloaded after import; LoadFolders selects the new instance of the
+        // selected folder.
         LoadFolders();
     }
 

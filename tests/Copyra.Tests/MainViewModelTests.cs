@@ -56,6 +56,14 @@ public class MainViewModelTests
         _vm.MoveUpCommand.Execute(null);
         Assert.Equal(0, _vm.SelectedFolderIndex);
         Assert.Same(_vm.Folders[0], _vm.SelectedFolder);
+
+        // A reload that leaves fewer items ends item selection, so Up cannot pass the end.
+        _vm.MoveRightCommand.Execute(null);
+        _vm.MoveDownCommand.Execute(null);
+        _data.ClearClips();
+        _vm.RefreshCommand.Execute(null);
+        _vm.MoveUpCommand.Execute(null);
+        Assert.False(_vm.IsItemSelectionMode);
     }
 
     [Fact]

@@ -31,13 +31,17 @@ public class SnippetViewModelTests
         Assert.Equal(("greeting", "hello"), (snippet.Title, snippet.Content));
         Assert.Single(folder.Snippets);
 
+        var raised = new List<string?>();
+        _vm.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
         _vm.DeleteSnippetCommand.Execute(null);
         Assert.Null(_data.GetSnippet(snippet.Id.ToString()));
         Assert.True(_vm.IsSnippetsEmpty);
+        Assert.Contains(nameof(SnippetViewModel.IsSnippetsEmpty), raised);
 
         _vm.DeleteFolderCommand.Execute(null);
         Assert.Null(_data.GetFolderWithSnippets(folder.Id.ToString()));
         Assert.DoesNotContain(_vm.Folders, f => f.Id == folder.Id);
+        Assert.Contains(nameof(SnippetViewModel.IsFoldersEmpty), raised);
     }
 
     [Fact]
@@ -70,6 +74,7 @@ public class SnippetViewModelTests
         _vm.ImportSnippetsCommand.Execute(file);
 
         Assert.Equal(before * 2, _vm.Folders.Count);
+        Assert.Contains(_vm.SelectedFolder, _vm.Folders);
         Assert.Equal(2, _vm.Folders.Count(f => f.Title == "vm-export"));
         Assert.All(_vm.Folders.Where(f => f.Title == "vm-export"), f => Assert.Single(f.Snippets));
     }
