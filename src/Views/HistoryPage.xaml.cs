@@ -56,7 +56,9 @@ public sealed partial class HistoryPage : Page
 
         Loaded += OnLoaded;
         ApplyLocalization();
-        Lang.Current.PropertyChanged += (_, _) => DispatcherQueue.TryEnqueue(ApplyLocalization);
+        PropertyChangedEventHandler onLanguageChanged = (_, _) => DispatcherQueue.TryEnqueue(ApplyLocalization);
+        Lang.Current.PropertyChanged += onLanguageChanged;
+        Unloaded += (_, _) => Lang.Current.PropertyChanged -= onLanguageChanged;
     }
 
     private void ApplyLocalization()

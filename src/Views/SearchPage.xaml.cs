@@ -54,9 +54,12 @@ public sealed partial class SearchPage : Page
         ApplyLocalization();
 
         // The page's DispatcherQueue runs ApplyLocalization, so the text updates happen on the UI
-        // thread whatever thread raised the language change.
-        Lang.Current.PropertyChanged += (_, _) =>
+        // thread whatever thread raised the language change. Each visit makes a new page, so the
+        // handler is removed when this one unloads.
+        System.ComponentModel.PropertyChangedEventHandler onLanguageChanged = (_, _) =>
             DispatcherQueue?.TryEnqueue(ApplyLocalization);
+        Lang.Current.PropertyChanged += onLanguageChanged;
+        Unloaded += (_, _) => Lang.Current.PropertyChanged -= onLanguageChanged;
     }
 
     /// <summary>

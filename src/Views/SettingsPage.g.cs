@@ -27,7 +27,9 @@ namespace Copyra.Views
 
             // 延迟异步加载
             this.Loaded += OnLoaded;
-            Copyra.Services.Lang.Current.PropertyChanged += (_, _) => ApplyLocalization();
+            System.ComponentModel.PropertyChangedEventHandler onLanguageChanged = (_, _) => ApplyLocalization();
+            Copyra.Services.Lang.Current.PropertyChanged += onLanguageChanged;
+            this.Unloaded += (_, _) => Copyra.Services.Lang.Current.PropertyChanged -= onLanguageChanged;
 
             // 绑定排除程序列表变化事件
             ViewModel.ExcludedApps.CollectionChanged += (_, _) => UpdateExcludedAppsEmptyVisibility();

@@ -127,7 +127,10 @@ namespace Copyra.Views
             {
                 // Dragged snippets carry their Id as text prefixed with "snippet:". Any other text
                 // dropped here is ignored and left unhandled.
+                // The deferral keeps the dragged data readable until the text has been read.
+                var deferral = e.GetDeferral();
                 var text = await e.DataView.GetTextAsync();
+                deferral.Complete();
                 if (!string.IsNullOrEmpty(text) && text.StartsWith("snippet:"))
                 {
                     // This is set before the drop is checked further, so a snippet drop with no

@@ -191,6 +191,14 @@ public sealed partial class SnippetPage : Page
                 MaxLines = 10
             };
 
+            var countText = new TextBlock
+            {
+                Text = Lang.Format("SnippetDlg_CurrentFiles", updatedPaths.Count),
+                Style = (Style)Application.Current.Resources["CaptionTextBlockStyle"],
+                Foreground = (Microsoft.UI.Xaml.Media.Brush)Application.Current.Resources["TextFillColorSecondaryBrush"],
+                Margin = new Thickness(0, 8, 0, 0),
+            };
+
             var reselectButton = new Button { Content = Lang.Get("SnippetDlg_ReselectFile"), Margin = new Thickness(0, 8, 0, 0) };
             reselectButton.Click += async (_, _) =>
             {
@@ -213,6 +221,7 @@ public sealed partial class SnippetPage : Page
                         // the picker or choosing nothing keeps the previous selection.
                         updatedPaths = files.Select(f => f.Path).ToList();
                         fileListText.Text = string.Join("\n", files.Select(f => f.Name));
+                        countText.Text = Lang.Format("SnippetDlg_CurrentFiles", updatedPaths.Count);
                     }
                 }
                 finally
@@ -223,13 +232,7 @@ public sealed partial class SnippetPage : Page
 
             var panel = new StackPanel { Spacing = 8, MinWidth = 300 };
             panel.Children.Add(titleBox);
-            panel.Children.Add(new TextBlock
-            {
-                Text = Lang.Format("SnippetDlg_CurrentFiles", updatedPaths.Count),
-                Style = (Style)Application.Current.Resources["CaptionTextBlockStyle"],
-                Foreground = (Microsoft.UI.Xaml.Media.Brush)Application.Current.Resources["TextFillColorSecondaryBrush"],
-                Margin = new Thickness(0, 8, 0, 0),
-            });
+            panel.Children.Add(countText);
             panel.Children.Add(fileListText);
             panel.Children.Add(reselectButton);
 

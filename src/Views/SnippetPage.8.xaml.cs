@@ -101,11 +101,13 @@ public sealed partial class SnippetPage : Page
                     // or Cancel is known; the dialog result decides later whether they are kept or
                     // deleted.
                     var originalData = await System.IO.File.ReadAllBytesAsync(file.Path);
+                    // Picking again deletes the earlier pick's files, so only the last pick is kept
+                    // and later deleted on cancel.
+                    if (!string.IsNullOrEmpty(newImagePath)) imageService.DeleteImage(newImagePath);
+                    if (!string.IsNullOrEmpty(newThumbnailPath)) imageService.DeleteImage(newThumbnailPath);
                     newImagePath = imageService.SaveImage(originalData, file.FileType.TrimStart('.'));
                     newThumbnailPath = imageService.SaveThumbnail(originalData, 80, 80);
 
-                    // Picking again overwrites newImagePath and newThumbnailPath, so only the last
-                    // pick is tracked and later deleted on cancel.
                     try { previewImage.Source = new BitmapImage(new Uri(newImagePath)); } catch { }
                 }
             }

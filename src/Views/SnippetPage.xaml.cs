@@ -50,8 +50,10 @@ namespace Copyra.Views
             Loaded += OnLoaded;
 
             // The handler is queued on the dispatcher because the language change may be raised
-            // off the UI thread.
-            Lang.Current.PropertyChanged += (_, _) => DispatcherQueue.TryEnqueue(ApplyLocalization);
+            // off the UI thread, and removed when the page unloads.
+            PropertyChangedEventHandler onLanguageChanged = (_, _) => DispatcherQueue.TryEnqueue(ApplyLocalization);
+            Lang.Current.PropertyChanged += onLanguageChanged;
+            Unloaded += (_, _) => Lang.Current.PropertyChanged -= onLanguageChanged;
         }
 
         private void ApplyLocalization()
@@ -518,7 +520,7 @@ namespace Copyra.Views
                 {
 
                     rootGrid.Opacity = 0.4;
-                    ToolTipService.SetToolTip(args.ItemContainer, "当前输入框仅支持文本粘贴");
+                    ToolTipService.SetToolTip(args.ItemContainer, Lang.Get("History_TextOnlyTooltip"));
                 }
                 else
                 {
