@@ -125,10 +125,10 @@ namespace Copyra.Views
 
             if (e.DataView.Contains(Windows.ApplicationModel.DataTransfer.StandardDataFormats.Text))
             {
-                // Dragged snippets carry their Id as text prefixed with "snippet:". Any other text
-                // dropped here is ignored and left unhandled.
                 // The deferral keeps the dragged data readable until the text has been read.
                 var deferral = e.GetDeferral();
+                // Dragged snippets carry their Id as text prefixed with "snippet:". Any other text
+                // dropped here is ignored and left unhandled.
                 var text = await e.DataView.GetTextAsync();
                 deferral.Complete();
                 if (!string.IsNullOrEmpty(text) && text.StartsWith("snippet:"))
