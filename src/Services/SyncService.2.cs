@@ -1313,14 +1313,7 @@ public class SyncService : ISyncService, IDisposable
         if (syncItem == null) return;
         if (syncItem.MachineId == machineId) return;
 
-        var syncRootForClip = GetSyncRootPath();
-        if (!string.IsNullOrEmpty(syncRootForClip))
-        {
-            var tombstonesForClip = LoadTombstones(syncRootForClip);
-            // Any tombstone with this id blocks the import, whatever its type.
-            if (tombstonesForClip.Any(t => t.Id == syncItem.Id))
-                return;
-        }
+        if (HasTombstone(syncItem.Id)) return;
 
         ClipItem? existing = null;
         if (!string.IsNullOrEmpty(syncItem.DataHash))
@@ -1367,6 +1360,15 @@ public class SyncService : ISyncService, IDisposable
         }
     }
 
+    /// <summary>
+    /// Any tombstone with this id blocks a watcher import, whatever its type.
+    /// </summary>
+    private bool HasTombstone(string id)
+    {
+        var syncRoot = GetSyncRootPath();
+        return !string.IsNullOrEmpty(syncRoot) && LoadTombstones(syncRoot).Any(t => t.Id == id);
+    }
+
     private void ImportSingleSnippet(string json, string machineId)
     {
         var syncItem = JsonSerializer.Deserialize<SyncSnippetItem>(json, _jsonOptions);
@@ -1374,9 +1376,7 @@ public class SyncService : ISyncService, IDisposable
         if (syncItem.MachineId == machineId) return;
         if (syncItem.SnippetType is 2 or 3) return;
         if (TryParseObjectId(syncItem.Id) == null) return;
-        // As for clips, any tombstone with this id blocks the import.
-        var syncRootForSnippet = GetSyncRootPath();
-        if (!string.IsNullOrEmpty(syncRootForSnippet) && LoadTombstones(syncRootForSnippet).Any(t => t.Id == syncItem.Id)) return;
+        if (HasTombstone(syncItem.Id)) return;
 
         var local = _dataService.GetSnippet(syncItem.Id);
         if (local != null)
@@ -1420,8 +1420,7 @@ public class SyncService : ISyncService, IDisposable
 
         var folderId = TryParseObjectId(syncFolder.Id);
         if (folderId == null) return;
-        var syncRootForFolder = GetSyncRootPath();
-        if (!string.IsNullOrEmpty(syncRootForFolder) && LoadTombstones(syncRootForFolder).Any(t => t.Id == syncFolder.Id)) return;
+        if (HasTombstone(syncFolder.Id)) return;
 
         var local = _dataService.GetFolders().FirstOrDefault(f => f.Id == folderId);
         if (local != null)
