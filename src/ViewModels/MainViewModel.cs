@@ -292,26 +292,16 @@ public partial class MainViewModel : ViewModelBase
 
             await LoadFoldersAsync();
 
-            if (selectedFolderId != null)
+            if (ReselectFolder(selectedFolderId) is { } restoredFolder && selectedItemId != null)
             {
-                var restoredFolder = Folders.FirstOrDefault(f => f.Id == selectedFolderId);
-                if (restoredFolder != null)
+                // Item selection is restored only when that item is still in the reloaded
+                // folder. Otherwise the selection stays as the reload left it.
+                var restoredItemIndex = restoredFolder.Items.FindIndex(i => i.Id == selectedItemId);
+                if (restoredItemIndex >= 0)
                 {
-                    SelectedFolder = restoredFolder;
-                    SelectedFolderIndex = Folders.IndexOf(restoredFolder);
-
-                    if (selectedItemId != null)
-                    {
-                        // Item selection is restored only when that item is still in the reloaded
-                        // folder. Otherwise the selection stays as the reload left it.
-                        var restoredItemIndex = restoredFolder.Items.FindIndex(i => i.Id == selectedItemId);
-                        if (restoredItemIndex >= 0)
-                        {
-                            IsItemSelectionMode = true;
-                            SelectedItemIndex = restoredItemIndex;
-                            SelectedItem = restoredFolder.Items[restoredItemIndex];
-                        }
-                    }
+                    IsItemSelectionMode = true;
+                    SelectedItemIndex = restoredItemIndex;
+                    SelectedItem = restoredFolder.Items[restoredItemIndex];
                 }
             }
         });
@@ -648,15 +638,22 @@ public partial class MainViewModel : ViewModelBase
         await LoadFoldersAsync();
 
         // 刷新后重新锁定到用户当前查看的文件夹，防止跳到活跃文件夹
-        if (currentFolderId != null)
+        ReselectFolder(currentFolderId);
+    }
+
+    /// <summary>
+    /// Selects the folder with this id again after LoadFoldersAsync chose the active one; returns
+    /// it, or null when no folder has that id.
+    /// </summary>
+    private ClipFolder? ReselectFolder(ObjectId? folderId)
+    {
+        var folder = folderId == null ? null : Folders.FirstOrDefault(f => f.Id == folderId);
+        if (folder != null)
         {
-            var restoredFolder = Folders.FirstOrDefault(f => f.Id == currentFolderId);
-            if (restoredFolder != null)
-            {
-                SelectedFolder = restoredFolder;
-                SelectedFolderIndex = Folders.IndexOf(restoredFolder);
-            }
+            SelectedFolder = folder;
+            SelectedFolderIndex = Folders.IndexOf(folder);
         }
+        return folder;
     }
 
     /// <summary>
@@ -678,11 +675,7 @@ public partial class MainViewModel : ViewModelBase
         await LoadFoldersAsync();
 
         // As in DeleteItem, the cleared folder stays in view rather than the active one.
-        if (Folders.FirstOrDefault(f => f.Id == currentFolderId) is { } restoredFolder)
-        {
-            SelectedFolder = restoredFolder;
-            SelectedFolderIndex = Folders.IndexOf(restoredFolder);
-        }
+        ReselectFolder(currentFolderId);
     }
 
     /// <summary>

@@ -68,16 +68,9 @@ public partial class SnippetViewModel : ViewModelBase
         {
             if (e.FoldersChanged)
             {
-                // LoadFolders replaces every folder instance, so the selection is remembered by Id
-                // and matched again afterwards. If no folder has that Id, LoadFolders has already
-                // selected the first folder, or none.
-                var selectedFolderId = SelectedFolder?.Id;
+                // LoadFolders replaces every folder instance and selects the selected folder's new
+                // instance, or the first folder when it is gone.
                 LoadFolders();
-                if (selectedFolderId != null)
-                {
-                    var match = Folders.FirstOrDefault(f => f.Id == selectedFolderId);
-                    if (match != null) SelectedFolder = match;
-                }
             }
             else if (e.ItemsChanged)
             {
