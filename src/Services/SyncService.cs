@@ -673,7 +673,7 @@ public class SyncService : ISyncService, IDisposable
                 if (deletedSnippetIds.Contains(syncItem.Id)) continue;
                 // Types 2 and 3 are skipped here as well as in the single-file import; they hold
                 // machine-specific paths.
-                if (syncItem.SnippetType is 2 or 3) continue;
+                if ((SnippetType)syncItem.SnippetType is SnippetType.File or SnippetType.Folder) continue;
                 if (TryParseObjectId(syncItem.Id) == null) continue;
 
                 var local = _dataService.GetSnippet(syncItem.Id);
@@ -1374,7 +1374,7 @@ public class SyncService : ISyncService, IDisposable
         var syncItem = JsonSerializer.Deserialize<SyncSnippetItem>(json, _jsonOptions);
         if (syncItem == null) return;
         if (syncItem.MachineId == machineId) return;
-        if (syncItem.SnippetType is 2 or 3) return;
+        if ((SnippetType)syncItem.SnippetType is SnippetType.File or SnippetType.Folder) return;
         if (TryParseObjectId(syncItem.Id) == null) return;
         if (HasTombstone(syncItem.Id)) return;
 
