@@ -842,11 +842,9 @@ public class SyncService : ISyncService, IDisposable
             UseCount = syncItem.UseCount,
             HotKey = syncItem.HotKey
         };
-#pragma warning disable CS0618
         // The image path is set only when the shared file name is a valid bare name.
         if (!string.IsNullOrEmpty(syncRoot) && GetSyncImagePath(syncRoot, syncItem.ImageFileName) is { } syncImagePath)
             item.ImagePath = syncImagePath;
-#pragma warning restore CS0618
         return item;
     }
 
