@@ -14,9 +14,9 @@ public class HotKeyService : IHotKeyService
 
     private readonly ISettingsService _settingsService;
     private readonly Dictionary<HotKeyType, HotKeyCombination> _hotKeys = new();
-    private readonly Dictionary<string, int> _folderIds = new();
+    private readonly Dictionary<string, int> _folderHotKeyIds = new();
     private nint _windowHandle;
-    private int _nextFolderId = FolderHotKeyIdBase;
+    private int _nextFolderHotKeyId = FolderHotKeyIdBase;
 
     public event EventHandler<HotKeyEventArgs>? HotKeyPressed;
 
@@ -56,8 +56,8 @@ public class HotKeyService : IHotKeyService
     {
         UnregisterFolderHotKey(folderId);
         if (!combination.IsConfigured) return true;
-        var id = _nextFolderId++;
-        _folderIds[folderId] = id;
+        var id = _nextFolderHotKeyId++;
+        _folderHotKeyIds[folderId] = id;
         return Register(id, combination);
     }
 
@@ -71,7 +71,7 @@ public class HotKeyService : IHotKeyService
 
     public void UnregisterFolderHotKey(string folderId)
     {
-        if (_folderIds.Remove(folderId, out var id) && _windowHandle != 0)
+        if (_folderHotKeyIds.Remove(folderId, out var id) && _windowHandle != 0)
         {
             UnregisterHotKey(_windowHandle, id);
         }
@@ -86,7 +86,7 @@ public class HotKeyService : IHotKeyService
     {
         if (msg != WM_HOTKEY) return false;
         var id = (int)wParam;
-        if (_folderIds.ContainsValue(id))
+        if (_folderHotKeyIds.ContainsValue(id))
         {
             HotKeyPressed?.Invoke(this, new HotKeyEventArgs { Type = HotKeyType.SnippetFolder });
             return true;
@@ -103,7 +103,7 @@ public class HotKeyService : IHotKeyService
     public void Dispose()
     {
         foreach (var type in _hotKeys.Keys.ToList()) UnregisterHotKey(type);
-        foreach (var folderId in _folderIds.Keys.ToList()) UnregisterFolderHotKey(folderId);
+        foreach (var folderId in _folderHotKeyIds.Keys.ToList()) UnregisterFolderHotKey(folderId);
         GC.SuppressFinalize(this);
     }
 
