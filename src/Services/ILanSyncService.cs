@@ -43,7 +43,7 @@ public interface ILanSyncService : IDisposable
     void Stop();
 
     /// <summary>手動配對（回傳是否成功與訊息）</summary>
-    Task<System.ValueTuple<bool, string>> PairWithDeviceAsync(string remoteIp, int remotePort);
+    Task<(bool, string)> PairWithDeviceAsync(string remoteIp, int remotePort);
 
     /// <summary>解除已配對的設備</summary>
     Task UnpairDeviceAsync(PairedDevice device);
