@@ -166,8 +166,7 @@ public partial class MainViewModel : ViewModelBase
             // This signature has the form "<FolderCount>_<MaxItemsPerFolder>", for example "9_50".
             // OnSettingsChanged compares against it, so it has to be refreshed on every load, or
             // the next count change would go unnoticed.
-            var newSignature = $"{settings.FolderCount}_{settings.MaxItemsPerFolder}";
-            _currentConfigSignature = newSignature;
+            _currentConfigSignature = $"{settings.FolderCount}_{settings.MaxItemsPerFolder}";
 
             var folders = _dataService.GetClipFolders().ToList();
             var maxItems = _settingsService.Settings.MaxItemsPerFolder;
