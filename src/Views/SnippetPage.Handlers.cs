@@ -53,8 +53,7 @@ public sealed partial class SnippetPage : Page
                     SnippetListView.Focus(FocusState.Keyboard);
                     
                     // 通知 MainWindow 更新导航级别
-                    MainWindow mainWindow = App.MainWindow;
-                    mainWindow?.SetNavigationLevel(2);
+                    App.MainWindow?.SetNavigationLevel(2);
                 }
                 break;
         }
@@ -74,8 +73,7 @@ public sealed partial class SnippetPage : Page
             ViewModel.CollapsePanel();
             FolderListView.Focus(FocusState.Programmatic);
             
-            MainWindow mainWindow = App.MainWindow;
-            mainWindow?.SetNavigationLevel(1);
+            App.MainWindow?.SetNavigationLevel(1);
         }
         else if (isFolderListFocused && _isSnippetSelectionMode)
         {
@@ -84,8 +82,7 @@ public sealed partial class SnippetPage : Page
             _isSnippetSelectionMode = false;
             ViewModel.CollapsePanel();
             
-            MainWindow mainWindow = App.MainWindow;
-            mainWindow?.SetNavigationLevel(1);
+            App.MainWindow?.SetNavigationLevel(1);
         }
         else if (isFolderListFocused && !_isSnippetSelectionMode)
         {
@@ -141,7 +138,6 @@ public sealed partial class SnippetPage : Page
         // below both read its computed values.
         RightPanelBorder.Width = _dynamicRightPanelWidth;
         RightPanelBorder.Visibility = Visibility.Visible;
-        MainWindow mainWindow = App.MainWindow; // 获取主窗口引用
         // 请求主窗口增加宽度
         RequestWindowResize(true);
     }
@@ -192,8 +188,7 @@ public sealed partial class SnippetPage : Page
             ViewModel.CollapsePanel();
             FolderListView.Focus(FocusState.Programmatic);
             
-            MainWindow mainWindow = App.MainWindow;
-            mainWindow?.SetNavigationLevel(1);
+            App.MainWindow?.SetNavigationLevel(1);
         }
         else
         {
@@ -208,8 +203,7 @@ public sealed partial class SnippetPage : Page
     private void ReturnToNavigationView()
     {
         // 获取 MainWindow 并返回导航级别 0
-        MainWindow mainWindow = App.MainWindow;
-        mainWindow?.ReturnToNavViewLevel();
+        App.MainWindow?.ReturnToNavViewLevel();
     }
 
     /// <summary>
