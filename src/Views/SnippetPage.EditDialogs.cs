@@ -19,7 +19,7 @@ namespace Copyra.Views;
 
 public sealed partial class SnippetPage : Page
 {
-    private async Task OnEditSnippet(SnippetItem snippet)
+    private async Task EditTextSnippetAsync(SnippetItem snippet)
     {
         var nameBox = new TextBox { Header = Lang.Get("SnippetDlg_Name"), PlaceholderText = Lang.Get("SnippetDlg_InputName"), Text = snippet.Title };
         var contentBox = new TextBox { Header = Lang.Get("SnippetDlg_Content"), PlaceholderText = Lang.Get("SnippetDlg_InputContent"), Text = snippet.Content, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, Height = 150 };
@@ -54,7 +54,7 @@ public sealed partial class SnippetPage : Page
         }
     }
 
-    private async Task OnEditImageSnippet(SnippetItem snippet)
+    private async Task EditImageSnippetAsync(SnippetItem snippet)
     {
         var nameBox = new TextBox { Header = Lang.Get("SnippetDlg_Name"), PlaceholderText = Lang.Get("SnippetDlg_InputName"), Text = snippet.Title };
         
@@ -174,7 +174,7 @@ public sealed partial class SnippetPage : Page
         }
     }
 
-    private async Task OnEditFolderSnippet(SnippetItem snippet)
+    private async Task EditFolderSnippetAsync(SnippetItem snippet)
     {
         var nameBox = new TextBox { Header = Lang.Get("SnippetDlg_Name"), PlaceholderText = Lang.Get("SnippetDlg_InputName"), Text = snippet.Title };
         

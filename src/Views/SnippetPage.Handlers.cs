@@ -583,7 +583,7 @@ public sealed partial class SnippetPage : Page
     {
         if (snippet.SnippetType == SnippetType.Image)
         {
-            await OnEditImageSnippet(snippet);
+            await EditImageSnippetAsync(snippet);
         }
         else if (snippet.SnippetType == SnippetType.File)
         {
@@ -591,11 +591,11 @@ public sealed partial class SnippetPage : Page
         }
         else if (snippet.SnippetType == SnippetType.Folder)
         {
-            await OnEditFolderSnippet(snippet);
+            await EditFolderSnippetAsync(snippet);
         }
         else
         {
-            await OnEditSnippet(snippet);
+            await EditTextSnippetAsync(snippet);
         }
     }
     private void SnippetListView_DragItemsStarting(object sender, DragItemsStartingEventArgs args)
