@@ -83,8 +83,7 @@ public sealed partial class SnippetPage : Page
             picker.FileTypeFilter.Add(".webp");
 
             // WinUI 3 requires HWND initialization for FileOpenPicker
-            var window = App.MainWindow;
-            var hwnd = WinRT.Interop.WindowNative.GetWindowHandle(window);
+            var hwnd = WinRT.Interop.WindowNative.GetWindowHandle(App.MainWindow);
             // Without tying the picker to the main window handle, the picker call fails in a
             // desktop WinUI 3 app.
             WinRT.Interop.InitializeWithWindow.Initialize(picker, hwnd);
@@ -95,7 +94,7 @@ public sealed partial class SnippetPage : Page
                 var file = await picker.PickSingleFileAsync();
                 if (file is not null)
                 {
-                    var imageService = App.GetService<IDataService>();
+                    var dataService = App.GetService<IDataService>();
 
                     // The original and the thumbnail are saved as soon as the user picks, before Save
                     // or Cancel is known; the dialog result decides later whether they are kept or
@@ -103,10 +102,10 @@ public sealed partial class SnippetPage : Page
                     var originalData = await System.IO.File.ReadAllBytesAsync(file.Path);
                     // Picking again deletes the earlier pick's files, so only the last pick is kept
                     // and later deleted on cancel.
-                    if (!string.IsNullOrEmpty(newImagePath)) imageService.DeleteImage(newImagePath);
-                    if (!string.IsNullOrEmpty(newThumbnailPath)) imageService.DeleteImage(newThumbnailPath);
-                    newImagePath = imageService.SaveImage(originalData, file.FileType.TrimStart('.'));
-                    newThumbnailPath = imageService.SaveThumbnail(originalData, 80, 80);
+                    if (!string.IsNullOrEmpty(newImagePath)) dataService.DeleteImage(newImagePath);
+                    if (!string.IsNullOrEmpty(newThumbnailPath)) dataService.DeleteImage(newThumbnailPath);
+                    newImagePath = dataService.SaveImage(originalData, file.FileType.TrimStart('.'));
+                    newThumbnailPath = dataService.SaveThumbnail(originalData, 80, 80);
 
                     try { previewImage.Source = new BitmapImage(new Uri(newImagePath)); } catch { }
                 }
@@ -194,8 +193,7 @@ public sealed partial class SnippetPage : Page
             folderPicker.FileTypeFilter.Add("*");
 
             // WinUI 3 requires HWND initialization
-            var window = App.MainWindow;
-            var hwnd = WinRT.Interop.WindowNative.GetWindowHandle(window);
+            var hwnd = WinRT.Interop.WindowNative.GetWindowHandle(App.MainWindow);
             WinRT.Interop.InitializeWithWindow.Initialize(folderPicker, hwnd);
 
             App.MainWindow?.SetDialogOpen(true);
