@@ -197,7 +197,7 @@ namespace Copyra.Views
             catch (Exception)
             {
 
-                return 280;
+                return minWidth;
             }
         }
 
