@@ -103,7 +103,7 @@ namespace Copyra.Views
 
 
 
-                UpdateDpiAwareSizes();
+                UpdateFolderListWidth();
 
 
                 ResetUIState();
@@ -337,7 +337,7 @@ namespace Copyra.Views
             DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, RefreshSnippetDisabledState);
         }
 
-        private void UpdateDpiAwareSizes()
+        private void UpdateFolderListWidth()
         {
 
 
@@ -373,7 +373,7 @@ namespace Copyra.Views
         {
 
 
-            UpdateDpiAwareSizes();
+            UpdateFolderListWidth();
 
 
             ResetUIState();
