@@ -418,7 +418,7 @@ public sealed partial class SearchPage : Page
             case VirtualKey.Enter:
                 var selectedEnter = ResultsListView.SelectedItem as SearchResultItem;
                 if (selectedEnter != null)
-                    SelectItem(selectedEnter);
+                    PasteItem(selectedEnter);
                 e.Handled = true;
                 break;
 
@@ -495,7 +495,7 @@ public sealed partial class SearchPage : Page
             case VirtualKey.Enter:
                 var selected = ResultsListView.SelectedItem as SearchResultItem;
                 if (selected != null)
-                    SelectItem(selected);
+                    PasteItem(selected);
                 e.Handled = true;
                 break;
 
@@ -578,7 +578,7 @@ public sealed partial class SearchPage : Page
             // pasted when the settings service is missing.
             if (App.GetService<ISettingsService>()?.Settings.AutoPasteOnNumberKey ?? true)
             {
-                SelectItem(SearchResults[index]);
+                PasteItem(SearchResults[index]);
             }
         }
     }
@@ -590,7 +590,7 @@ public sealed partial class SearchPage : Page
     {
         if (e.ClickedItem is SearchResultItem item)
         {
-            SelectItem(item);
+            PasteItem(item);
         }
     }
 
@@ -653,7 +653,7 @@ public sealed partial class SearchPage : Page
     /// <summary>
     /// 选择并粘贴项目
     /// </summary>
-    private void SelectItem(SearchResultItem item)
+    private void PasteItem(SearchResultItem item)
     {
         if (item.ResultType == SearchResultType.Clip && item.ClipItem != null)
         {
