@@ -15,7 +15,7 @@ namespace Copyra;
 public sealed partial class MainWindow : Window
 {
     /// <summary>
-    /// Navigation tag to page type; each page joins here as it joins the build.
+    /// Navigation tag to page type.
     /// </summary>
     private static readonly Dictionary<string, Type> PageTypes = new()
     {
