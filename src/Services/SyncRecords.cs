@@ -1,10 +1,3 @@
-using Microsoft.Extensions.DependencyInjection;
-using SixLabors.ImageSharp;
-using SixLabors.ImageSharp.Processing;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Text.Json;
-
 namespace Copyra.Services;
 
 /// <summary>

@@ -40,8 +40,8 @@ public class SyncService : ISyncService, IDisposable
 
     private readonly object _syncLock = new();
     private readonly SemaphoreSlim _syncSemaphore = new(1, 1);
-    private readonly Dictionary<string, DateTime> _pendingImports = new(StringComparer.OrdinalIgnoreCase);
-    private readonly object _pendingLock = new();
+    private readonly Dictionary<string, DateTime> _lastEventTimes = new(StringComparer.OrdinalIgnoreCase);
+    private readonly object _lastEventTimesLock = new();
     private readonly JsonSerializerOptions _jsonOptions = new() { WriteIndented = true, PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
 
     public SyncService(ISettingsService settingsService, IDataService dataService)
@@ -1095,17 +1095,17 @@ public class SyncService : ISyncService, IDisposable
 
         DebugLog.Log($"[FSW] 文件变化: {e.ChangeType} {Path.GetFileName(e.FullPath)}");
 
-        lock (_pendingLock)
+        lock (_lastEventTimesLock)
         {
             var now = DateTime.UtcNow;
-            if (_pendingImports.TryGetValue(e.FullPath, out var lastTime))
+            if (_lastEventTimes.TryGetValue(e.FullPath, out var lastTime))
             {
                 // A single save often raises several Created/Changed events for one path; any
                 // event within 3000 ms of the last accepted one for that path is ignored. For
                 // example, events at 0 ms, 800 ms and 3500 ms: the first and third are handled.
                 if ((now - lastTime).TotalMilliseconds < 3000) return;
             }
-            _pendingImports[e.FullPath] = now;
+            _lastEventTimes[e.FullPath] = now;
         }
 
         var ext = Path.GetExtension(e.FullPath).ToLowerInvariant();
