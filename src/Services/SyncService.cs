@@ -671,7 +671,7 @@ public class SyncService : ISyncService, IDisposable
                 if (syncItem == null) continue;
                 if (syncItem.MachineId == machineId) continue;
                 if (deletedSnippetIds.Contains(syncItem.Id)) continue;
-                // Types 2 and 3 are skipped here as well as in the single-file import; they hold
+                // File and folder snippets are skipped here as well as in the single-file import; they hold
                 // machine-specific paths.
                 if ((SnippetType)syncItem.SnippetType is SnippetType.File or SnippetType.Folder) continue;
                 if (TryParseObjectId(syncItem.Id) == null) continue;
